@@ -10,6 +10,7 @@ namespace AlneRio.Framework
 		/// </summary>
 		Passed,
 		Failed,
-		Ignored
+		Ignored,
+		NotRun
 	}
 }

@@ -1,0 +1,38 @@
+using System;
+using System.Threading.Tasks;
+
+namespace AdHocSample
+{
+	public class Calculator
+	{
+		public static int Add() { return 1 + 2; }
+
+		public void Fail() { throw new InvalidOperationException("boom"); }
+
+		public string Name { get { return "calc"; } }
+
+		public async Task FailLater()
+		{
+			await Task.Delay(10);
+			throw new InvalidOperationException("late boom");
+		}
+	}
+
+	public class Program
+	{
+		public static bool Ran;
+		static void Main(string[] args) { Ran = args.Length == 0; }
+	}
+
+	public class NoDefaultConstructor
+	{
+		public NoDefaultConstructor(int value) { }
+		public void Run() { }
+	}
+
+	public class Known
+	{
+		[System.ComponentModel.Description("known")]
+		public void Marked() { }
+	}
+}
