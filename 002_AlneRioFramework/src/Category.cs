@@ -14,6 +14,10 @@ namespace AlneRio.Framework
 		/// <summary>Errors.</summary>
 		Error,
 		/// <summary>Output from calls to Console.WriteLine.</summary>
-		Output
+		Output,
+		/// <summary>Output from calls to Trace.WriteLine.</summary>
+		Trace,
+		/// <summary>Messages of the test runner itself.</summary>
+		TestRunner
 	}
 }

@@ -6,7 +6,7 @@ namespace AlneRio.Services {
 	using EnvDTE;
 	using TortaTec.EnvDte;
 	using TortaTec.ManagedAddIns.Services;
-	using AlneRio.Services.TestRunner.VSUtils;
+	using static AlneRio.Services.TestRunner.VSUtils;
 
 	/// <summary>
 	/// Writes test failures to the Output pane and turns at most one line per failure into a task
@@ -59,7 +59,7 @@ namespace AlneRio.Services {
 				string sf = stackFrames[i];
 				sf = sf.TrimEnd();
 				bool isCSharpStackFrame;
-				StackFrame frame;
+				AlneRio.Services.TestRunner.VSUtils.StackFrame frame;
 				string outputString = "\t" + Provider.GetVisualStudioStackFrame(sf, projectDirs, out isCSharpStackFrame, out frame);
 				if (firstError == false) {
 					if (isCSharpStackFrame) {

@@ -27,6 +27,17 @@ namespace AlneRio.Services {
 			get {
 				return base.Site;
 			}
+			set {
+				base.Site = value;
+				if (value != null) {
+					dte = (DTE)GetService(typeof(DTE));
+					window = dte.Windows.Item(EnvDTE.Constants.vsWindowKindTaskList);
+					taskList = (TaskList)window.Object;
+					taskListEvents = dte.Events.get_TaskListEvents("");
+					taskListEvents.TaskNavigated += taskListEvents_TaskNavigated;
+					isAvailable = taskList != null;
+				}
+			}
 		}
 
 		public virtual bool IsAddAvailable {

@@ -27,7 +27,7 @@ namespace AlneRio.Services {
                 // the old multi-selection is rebuilt exactly.
                 foreach (UIHierarchyItem hierarchyItem in selectedItems) {
                     hierarchyItem.Select(selectionType);
-                    selectionType = vsUISelectionType.vsUISelectionTypeAdd;
+                    selectionType = vsUISelectionType.vsUISelectionTypeToggle;
                 }
                 
                 if (this.dte.ActiveWindow != this.activeWindow) {

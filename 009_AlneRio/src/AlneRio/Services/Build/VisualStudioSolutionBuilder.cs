@@ -250,7 +250,7 @@ namespace AlneRio.Services.Build {
 				// this thread.
 				while (sb.BuildState == vsBuildState.vsBuildStateInProgress) {
 					// v8.0 bug fix - sometimes 'sb' returns 'vsBuildStateInProgress' even when done
-					Thread.Sleep(50);
+					System.Threading.Thread.Sleep(50);
 				}
 			}
 

@@ -90,7 +90,7 @@ namespace AlneRio.Services.Commands {
 				// Polls on the calling thread every 100 ms until the build leaves the in-progress
 				// state, with no timeout.
 				while (solutionBuild.BuildState == vsBuildState.vsBuildStateInProgress) {
-					Thread.Sleep(100);
+					System.Threading.Thread.Sleep(100);
 				}
 			}
 

@@ -9,6 +9,7 @@ using System.Runtime.InteropServices;
 using System.Collections;
 
 using EnvDTE;
+using Process = System.Diagnostics.Process;
 
 using Reflector;
 using AlneRio.Framework;
@@ -18,8 +19,10 @@ namespace AlneRio.Services.Reflector {
 	public class ReflectorService : Component {
 		public static Version SupportedAssemblyVersion = new Version("5.0.0.0");
 
-		[DllImport("kernel32.dll", SetLastError=true)]
-		private static extern bool SetEnvironmentVariable(string lpName, string lpValue);
+		// The managed call sets the same process variable as kernel32's, and also where there is no kernel32.
+		private static void SetEnvironmentVariable(string lpName, string lpValue) {
+			Environment.SetEnvironmentVariable(lpName, lpValue);
+		}
 
 		private Process process;
 		private DTE dte;
@@ -361,7 +364,7 @@ namespace AlneRio.Services.Reflector {
 					ofd.Filter = "Red Gate's .NET Reflector|Reflector.exe";
 					ofd.Title = "Choose a local version of .NET Reflector (Reflector.exe)";
 
-					IWin32Window owner = new Win32Window(new IntPtr(ownerWindow.HWnd));
+					IWin32Window owner = new Win32Window(ownerWindow.HWnd);
 					if (ofd.ShowDialog(owner) == DialogResult.Cancel) {
 						return null;
 					}

@@ -59,6 +59,22 @@ namespace AlneRio.Services.TestRunner {
 
         public override System.ComponentModel.ISite Site {
             get { return base.Site; }
+            set {
+                base.Site = value;
+                if (value != null) {
+                    dte = (DTE)GetService(typeof(DTE));
+                    solutionBuilderService = (AlneRio.Services.Build.SolutionBuilderService)GetService(typeof(AlneRio.Services.Build.SolutionBuilderService));
+                    outputWindowService = (OutputWindowService)GetService(typeof(OutputWindowService));
+                    taskListService = (TaskListService)GetService(typeof(TaskListService));
+                    errorListService = (ErrorListService)GetService(typeof(ErrorListService));
+                    optionPageProperties = (OptionPageProperties)GetService(typeof(OptionPageProperties))
+                        ?? new OptionPageProperties(OptionPageProperties.OptionsRegistryRoot);
+                    vsTestRunner = (VSTestRunner)GetService(typeof(VSTestRunner));
+                    vsTestRunner.AddListener(this);
+                    buildEvents = dte.Events.BuildEvents;
+                    buildEvents.OnBuildBegin += BuildEvents_OnBuildBegin;
+                }
+            }
         }
 
         /// <summary>

@@ -8,11 +8,13 @@ using TortaTec.EnvDte;
 using TortaTec.ManagedAddIns.Services;
 using TortaTec.Remoting;
 using AlneRio.Framework;
-using AlneRio.Internal.Rothko;
+using Internal.Rothko;
 using AlneRio.Options;
 using AlneRio.Configuration;
 using AlneRio.Services.Build;
 using AlneRio.TestRunner.Framework;
+using ITestRunner = AlneRio.TestRunner.Framework.ITestRunner;
+using ITestListener = AlneRio.TestRunner.Framework.ITestListener;
 
 namespace AlneRio.Services.TestRunner {
     /// <summary>
@@ -49,7 +51,7 @@ namespace AlneRio.Services.TestRunner {
         private TestRunnerTargetContext targetContext;
 
         public VSTestRunner() {
-            registry = new Registry();
+            registry = new global::Internal.Rothko.Registry();
             fileFacade = new FileFacade();
         }
 
