@@ -18,6 +18,8 @@ namespace AlneRio.Framework
 		/// <summary>Output from calls to Trace.WriteLine.</summary>
 		Trace,
 		/// <summary>Messages of the test runner itself.</summary>
-		TestRunner
+		TestRunner,
+		/// <summary>Failures of the test runner itself.</summary>
+		Failed
 	}
 }

@@ -77,6 +77,14 @@ namespace AlneRio.Tests
 		}
 
 		[Fact]
+		public void QueryStatus_HidesATestWithCommandWhoseRunnerIsUnavailable()
+		{
+			// TypeMock's runner is there only where TypeMock is installed.
+			Assert.Equal(vsCommandStatus.vsCommandStatusInvisible | vsCommandStatus.vsCommandStatusUnsupported, queryStatus("AlneRio.NET.TypeMock"));
+			Assert.Equal(vsCommandStatus.vsCommandStatusEnabled | vsCommandStatus.vsCommandStatusSupported, queryStatus("AlneRio.NET.Client"));
+		}
+
+		[Fact]
 		public void UnknownCommand_IsUnsupportedAndNotHandled()
 		{
 			Assert.False(exec("AlneRio.NET.Unknown"));

@@ -11,6 +11,10 @@ namespace AdHocSample
 
 		public string Name { get { return "calc"; } }
 
+		public static int ProcessId() { return System.Diagnostics.Process.GetCurrentProcess().Id; }
+
+		public static void Loop() { while (true) System.Threading.Thread.Sleep(10); }
+
 		public async Task FailLater()
 		{
 			await Task.Delay(10);

@@ -15,6 +15,8 @@ using AlneRio.Services.TestRunner;
 using AlneRio.TestRunner;
 using AlneRio.TestRunner.Client;
 using AlneRio.TestRunner.Framework;
+using ITestRunner = AlneRio.TestRunner.Framework.ITestRunner;
+using ITestListener = AlneRio.TestRunner.Framework.ITestListener;
 
 namespace AlneRio.TestRunner {
 	public class ClientTestRunner : Component, ITestRunnerInfo, IConfigurationSectionHandler, IProjectTestRunner, ITestRunner, IDynamicTestRunner {

@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Runtime.Remoting.Channels.Tcp;
 using System.Runtime.InteropServices;
 using System.Threading;
+using Thread = System.Threading.Thread;
 using System.Xml;
 using TortaTec.EnvDte;
 using TortaTec.Remoting;
@@ -13,6 +14,8 @@ using AlneRio.Framework;
 using AlneRio.Services;
 using AlneRio.Services.TestRunner;
 using AlneRio.TestRunner.Framework;
+using ITestRunner = AlneRio.TestRunner.Framework.ITestRunner;
+using ITestListener = AlneRio.TestRunner.Framework.ITestListener;
 using AlneRio.TestRunner.Server;
 using EnvDTE;
 using System.IO;
@@ -24,8 +27,11 @@ namespace AlneRio.TestRunner {
 	/// want to repeatedly shut down Visual Studio.
 	/// </summary>
 	public class DebugProjectTestRunner : Component, IProjectTestRunner, ITestRunner, ITestRunnerInfo, IConfigurationSectionHandler {
-		[DllImportAttribute("kernel32.dll", EntryPoint="SetEnvironmentVariable", SetLastError=true)]
-		private static extern bool SetEnvironmentVariable(string lpName, string lpValue);
+		// The managed call sets the same process variable as kernel32's, and also where there is no kernel32.
+		private static bool SetEnvironmentVariable(string lpName, string lpValue) {
+		    Environment.SetEnvironmentVariable(lpName, lpValue);
+		    return true;
+		}
 
 		Project currentProject;
 		string _testRunnerConfigPath;

@@ -14,8 +14,11 @@ namespace AlneRio.TestRunner {
 	/// Test Runner process manager.
 	/// </summary>
 	public class ProcessManager : IDisposable {
-		[DllImportAttribute("kernel32.dll", EntryPoint="SetEnvironmentVariable", SetLastError=true)]
-		private static extern bool SetEnvironmentVariable(string lpName, string lpValue);
+		// The managed call sets the same process variable as kernel32's, and also where there is no kernel32.
+		private static bool SetEnvironmentVariable(string lpName, string lpValue) {
+		    Environment.SetEnvironmentVariable(lpName, lpValue);
+		    return true;
+		}
 
 		ITestRunnerManager testRunnerManager;
 		bool is32bit;

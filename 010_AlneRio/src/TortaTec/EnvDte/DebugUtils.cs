@@ -63,7 +63,7 @@ namespace TortaTec.EnvDte
                 SolutionBuild build = dte.Solution.SolutionBuild;
                 while ( build.BuildState != vsBuildState.vsBuildStateDone )
                 {
-                    Thread.Sleep( 100 );
+                    System.Threading.Thread.Sleep( 100 );
                 }
                 return dte.Solution.SolutionBuild.LastBuildInfo;
             }

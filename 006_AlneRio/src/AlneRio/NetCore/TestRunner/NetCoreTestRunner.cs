@@ -168,6 +168,8 @@ Please do report this exception! (see above)",
             startInfo.RedirectStandardInput = true;
             startInfo.UseShellExecute = false;
             startInfo.CreateNoWindow = true;
+            var resultListener = new ResultListener(testListener);
+            testListener = resultListener;
             using(Process process = Process.Start(startInfo)) {
                 string logFramework = frameworkOrRuntimeFramework ?? "unknown framework";
 
@@ -187,7 +189,37 @@ Please do report this exception! (see above)",
                 Task.WaitAll(tasks);
 
                 process.WaitForExit();
-                return TestRunState.Completed;
+                return resultListener.TestRunState;
+            }
+        }
+
+        /// <summary>
+        /// Passes everything on and keeps the outcome: a failure, else a pass, else no tests.
+        /// </summary>
+        class ResultListener : ITestListener {
+            readonly ITestListener testListener;
+            bool passed, failed;
+
+            public ResultListener(ITestListener testListener) {
+                this.testListener = testListener;
+            }
+
+            public TestRunState TestRunState {
+                get { return failed ? TestRunState.Failure : passed ? TestRunState.Success : TestRunState.NoTests; }
+            }
+
+            public void WriteLine(string text, Category category) {
+                testListener.WriteLine(text, category);
+            }
+
+            public void TestFinished(TestResult summary) {
+                failed |= summary.State == TestState.Failed;
+                passed |= summary.State == TestState.Passed;
+                testListener.TestFinished(summary);
+            }
+
+            public void TestResultsUrl(string resultsUrl) {
+                testListener.TestResultsUrl(resultsUrl);
             }
         }
 

@@ -21,8 +21,11 @@ namespace AlneRio.TestRunner.NewProcess {
     public class NewProcessTestRunner
         : Component, IProjectTestRunner, ITestRunner, IConfigurationSectionHandler {
 
-        [DllImport("kernel32.dll", SetLastError = true)]
-        static extern bool SetEnvironmentVariable(string lpName, string lpValue);
+        // The managed call sets the same process variable as kernel32's, and also where there is no kernel32.
+        static bool SetEnvironmentVariable(string lpName, string lpValue) {
+            Environment.SetEnvironmentVariable(lpName, lpValue);
+            return true;
+        }
 
         System.Diagnostics.Process testRunnerProcess;
         /// <summary>
@@ -59,8 +62,8 @@ namespace AlneRio.TestRunner.NewProcess {
 
             // The child connects back to these URLs; the array order must match the parameters of
             // OutOfProc.Run.
-            string testListenerUrl = RemotingServicesUtilities.GetUrl(testListener);
-            string traceListenerUrl = RemotingServicesUtilities.GetUrl(traceListener);
+            string testListenerUrl = RemotingServicesUtilities.GetUrl((MarshalByRefObject)testListener);
+            string traceListenerUrl = RemotingServicesUtilities.GetUrl((MarshalByRefObject)traceListener);
 
             object[] args = new object[] {
                 testListenerUrl,

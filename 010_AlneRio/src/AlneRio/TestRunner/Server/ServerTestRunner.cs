@@ -9,6 +9,8 @@ using System.Xml;
 using AlneRio.Configuration;
 using AlneRio.Framework;
 using AlneRio.TestRunner.Framework;
+using ITestRunner = AlneRio.TestRunner.Framework.ITestRunner;
+using ITestListener = AlneRio.TestRunner.Framework.ITestListener;
 using Internal.Rothko;
 
 namespace AlneRio.TestRunner.Server {
@@ -21,7 +23,8 @@ namespace AlneRio.TestRunner.Server {
 
         protected override void Dispose(bool disposing) {
             base.Dispose(disposing);
-            _residentTestRunnerCache.Dispose();
+            // The runner domains are unloaded only on Dispose, never from the finalizer thread.
+            if (disposing) _residentTestRunnerCache.Dispose();
         }
 
         /// <summary>

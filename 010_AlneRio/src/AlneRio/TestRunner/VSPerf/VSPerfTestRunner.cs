@@ -11,9 +11,13 @@ using System.ComponentModel;
 using EnvDTE;
 using Internal.Rothko;
 using Microsoft.Win32;
+using Process = System.Diagnostics.Process;
+using Registry = Microsoft.Win32.Registry;
 using AlneRio.Framework;
 using AlneRio.Services;
 using AlneRio.TestRunner.Framework;
+using ITestRunner = AlneRio.TestRunner.Framework.ITestRunner;
+using ITestListener = AlneRio.TestRunner.Framework.ITestListener;
 using AlneRio.TestRunner.Server;
 
 namespace AlneRio.TestRunner.VSPerf {
@@ -534,8 +538,11 @@ namespace AlneRio.TestRunner.VSPerf {
 			}
 		}
 
-		[DllImport("kernel32.dll", SetLastError = true)]
-		static extern bool SetEnvironmentVariable(string lpName, string lpValue);
+		// The managed call sets the same process variable as kernel32's, and also where there is no kernel32.
+		static bool SetEnvironmentVariable(string lpName, string lpValue) {
+		    Environment.SetEnvironmentVariable(lpName, lpValue);
+		    return true;
+		}
 
 		private delegate void RunDelegate(string testListener,
 			string traceListener, 

@@ -1,0 +1,42 @@
+// Replacement for Microsoft.Extensions.Testing.Abstractions, which no registry serves: the
+// JSON-line message types of the dotnet test protocol, as far as the .NET Core launcher reads them.
+using System;
+using System.Collections.Generic;
+using Newtonsoft.Json.Linq;
+
+namespace Microsoft.Extensions.Testing.Abstractions {
+    public class Message {
+        public string MessageType { get; set; }
+        public JToken Payload { get; set; }
+    }
+
+    public class Test {
+        public string FullyQualifiedName { get; set; }
+        public string DisplayName { get; set; }
+        public string CodeFilePath { get; set; }
+        public Guid? Id { get; set; }
+        public int? LineNumber { get; set; }
+        public IDictionary<string, object> Properties { get; set; }
+    }
+
+    public enum TestOutcome {
+        None,
+        Passed,
+        Failed,
+        Skipped,
+        NotFound
+    }
+
+    public sealed class TestResult {
+        public TestResult(Test test) {
+            if (test == null) throw new ArgumentNullException(nameof(test));
+            Test = test;
+        }
+
+        public Test Test { get; }
+        public TestOutcome Outcome { get; set; }
+        public string ErrorMessage { get; set; }
+        public string ErrorStackTrace { get; set; }
+        public TimeSpan Duration { get; set; }
+    }
+}
