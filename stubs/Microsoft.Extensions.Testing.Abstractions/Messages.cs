@@ -1,7 +1,7 @@
 // Replacement for Microsoft.Extensions.Testing.Abstractions, which no registry serves: the
-// JSON-line message types of the dotnet test protocol, as far as the .NET Core launcher reads them.
+// JSON-line message types of the dotnet test protocol, as far as the .NET Core launcher reads them
+// and the test runner replacements write them.
 using System;
-using System.Collections.Generic;
 using Newtonsoft.Json.Linq;
 
 namespace Microsoft.Extensions.Testing.Abstractions {
@@ -12,11 +12,6 @@ namespace Microsoft.Extensions.Testing.Abstractions {
 
     public class Test {
         public string FullyQualifiedName { get; set; }
-        public string DisplayName { get; set; }
-        public string CodeFilePath { get; set; }
-        public Guid? Id { get; set; }
-        public int? LineNumber { get; set; }
-        public IDictionary<string, object> Properties { get; set; }
     }
 
     public enum TestOutcome {

@@ -19,12 +19,13 @@ namespace AlneRio.NetCore.Tests
 			return dir;
 		}
 
-		static (int exitCode, string output) run(string cref)
+		static (int exitCode, string output) run(string cref, string sampleName = "NetCoreSample", string testRunner = null)
 		{
-			var sample = Path.Combine(root(), "tests", "Samples", "NetCoreSample", "bin", "NetCoreSample");
+			var sample = Path.Combine(root(), "tests", "Samples", sampleName, "bin", "Debug", "net10.0", sampleName);
 			var adHoc = Path.Combine(root(), "install", "AlneRio.NetCore.AdHoc.dll");
+			var packages = Environment.GetEnvironmentVariable("NUGET_PACKAGES") ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".nuget", "packages");
 			var info = new ProcessStartInfo("dotnet",
-				$"exec --runtimeconfig \"{sample}.runtimeconfig.json\" --depsfile \"{sample}.deps.json\" \"{adHoc}\" -assemblyFile:\"{sample}.dll\" -cref:\"{cref}\"")
+				$"exec --runtimeconfig \"{sample}.runtimeconfig.json\" --depsfile \"{sample}.deps.json\" --additionalprobingpath \"{packages}\" \"{adHoc}\" -assemblyFile:\"{sample}.dll\" -cref:\"{cref}\"" + (testRunner == null ? "" : " -testRunner:" + testRunner))
 			{
 				RedirectStandardOutput = true,
 				RedirectStandardError = true,
@@ -56,6 +57,16 @@ namespace AlneRio.NetCore.Tests
 			Assert.Equal(0, exitCode);
 			Assert.Contains("\"Outcome\":2,", output);
 			Assert.Contains("\"ErrorMessage\":\"boom\"", output);
+		}
+
+		[Fact]
+		public void UnknownTestRunner_SaysThatNoneWasFound()
+		{
+			var (exitCode, output) = run("M:XunitSample.Facts.Passes", "XunitSample", "mstest");
+
+			Assert.Equal(0, exitCode);
+			Assert.StartsWith("Couldn't find an appropriate testRunner to execute your tests.", output);
+			Assert.DoesNotContain("TestExecution.TestResult", output);
 		}
 
 		[Fact]

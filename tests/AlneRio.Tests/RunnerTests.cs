@@ -121,6 +121,40 @@ namespace AlneRio.Tests
 			}
 		}
 
+		static string netCoreSample(string name)
+		{
+			return Path.GetFullPath(Path.Combine(binDir, "..", "..", "..", "..", "Samples", name, "bin", "Debug", "net10.0", name + ".dll"));
+		}
+
+		[Theory]
+		[InlineData("XunitSample", "T:XunitSample.Facts", "xunit boom")]
+		[InlineData("NUnitSample", "T:NUnitSample.Tests", "nunit boom")]
+		public void RunTests_OnANetCoreAssembly_ReportsEachTestOfItsFramework(string sample, string cref, string message)
+		{
+			var runTests = site((RunTestsTestRunner)new RunTestsTestRunner().Create(null, null, new System.Xml.XmlDocument().CreateElement("testRunner")));
+
+			var (result, listener) = run(runTests, netCoreSample(sample), cref);
+
+			Assert.True(result.IsFailure);
+			Assert.Equal(2, listener.Results.Count);
+			Assert.True(listener.Results.Single(r => r.Name.EndsWith(".Passes")).IsSuccess);
+			var failed = listener.Results.Single(r => r.Name.EndsWith(".Fails"));
+			Assert.True(failed.IsFailure);
+			Assert.StartsWith(message, failed.Message);
+		}
+
+		[Fact]
+		public void RunTests_OnANetCoreAdHocMethod_PrintsItsReturnValue()
+		{
+			var runTests = site((RunTestsTestRunner)new RunTestsTestRunner().Create(null, null, new System.Xml.XmlDocument().CreateElement("testRunner")));
+
+			var (result, listener) = run(runTests, netCoreSample("XunitSample"), "M:XunitSample.Facts.Answer");
+
+			Assert.True(result.IsSuccess);
+			Assert.Equal("XunitSample.Facts.Answer", Assert.Single(listener.Results).Name);
+			Assert.Contains("Output: 42", listener.Lines);
+		}
+
 		[Fact]
 		public void NewProcess_HandsAnAssemblyToItsCustomTestRunner()
 		{

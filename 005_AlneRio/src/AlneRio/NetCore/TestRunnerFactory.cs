@@ -53,6 +53,15 @@ namespace AlneRio.NetCore
 				testRunner = findPlatformTestRunner(testRunnerName);
 				if (testRunner != null) return testRunner;
 			}
+			else
+			{
+				// With no runner named, a supported runner that the target depends on is used.
+				foreach (var supportedTestRunner in getSupportedTestRunners())
+				{
+					testRunner = findPlatformTestRunner(supportedTestRunner);
+					if (testRunner != null) return testRunner;
+				}
+			}
 
 			if (testRunnerName != null)
 			{
@@ -135,8 +144,9 @@ namespace AlneRio.NetCore
 				throw new Exception("Couldn't find: TRUSTED_PLATFORM_ASSEMBLIES");
 			}
 
-			// Entries are full paths separated by semicolons; only the file name part is compared.
-			return trustedPlatformAssemblies.Split(';');
+			// Entries are full paths separated by the platform's path separator (';' on Windows,
+			// ':' elsewhere); only the file name part is compared.
+			return trustedPlatformAssemblies.Split(Path.PathSeparator);
 		}
 
 		private static ITestRunner findLocalTestRunner(string targetFile, string testRunner)

@@ -12,7 +12,8 @@ namespace AlneRio.Utilities {
                 if (fromEnvironmentVariable != null) {
                     return fromEnvironmentVariable;
                 }
-                return Environment.ExpandEnvironmentVariables(@"%USERPROFILE%\.nuget\packages");
+                // The user profile folder is %USERPROFILE% on Windows and $HOME elsewhere.
+                return System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".nuget", "packages");
             }
         }
     }

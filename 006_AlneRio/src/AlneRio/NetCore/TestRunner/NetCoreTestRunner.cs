@@ -171,11 +171,12 @@ Please do report this exception! (see above)",
             var resultListener = new ResultListener(testListener);
             testListener = resultListener;
             using(Process process = Process.Start(startInfo)) {
-                string logFramework = frameworkOrRuntimeFramework ?? "unknown framework";
 
                 // Start listening on stdout/stderr before attaching debugger (which seems to cause an exception)
-                var standardOutputTask = StreamToTestListener.ProcessMessagesAsync(process.StandardOutput, testListener, Category.Output, logFramework);
-                var standardErrorTask = StreamToTestListener.ProcessMessagesAsync(process.StandardError, testListener, Category.Warning, logFramework);
+                // AlneRio.NetCore.AdHoc writes errors to standard error.
+                string testRunnerName = testRunner ?? TestRunnerAssemblyName;
+                var standardOutputTask = StreamToTestListener.ProcessMessagesAsync(process.StandardOutput, testListener, Category.Output, testRunnerName);
+                var standardErrorTask = StreamToTestListener.ProcessMessagesAsync(process.StandardError, testListener, Category.Error, testRunnerName);
 
                 if(debug) {
                     // Debug managed code from within unmanaged VS Integration project.

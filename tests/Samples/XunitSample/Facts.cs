@@ -1,0 +1,15 @@
+using Xunit;
+
+namespace XunitSample
+{
+	public class Facts
+	{
+		[Fact]
+		public void Passes() { Assert.Equal(3, 1 + 2); }
+
+		[Fact]
+		public void Fails() { Assert.True(false, "xunit boom"); }
+
+		public static int Answer() { return 42; }
+	}
+}
