@@ -17,7 +17,7 @@ namespace AlneRio.Tests
 
 			Assert.Equal(TestRunState.Success, runner.RunAssembly(listener, assembly));
 			Assert.Equal(TestRunState.Failure, runner.RunNamespace(listener, assembly, "CustomSample"));
-			Assert.Equal(TestRunState.Error, runner.RunMember(listener, assembly, member));
+			Assert.Equal(TestRunState.Success, runner.RunMember(listener, assembly, member));
 			Assert.Equal(new[] { "Info: assembly CustomSample", "Info: namespace CustomSample", "Info: member RunAssembly" }, listener.Lines);
 		}
 

@@ -22,7 +22,8 @@ namespace CustomSample
 		public TestRunState RunMember(ITestListener testListener, Assembly assembly, MemberInfo member)
 		{
 			testListener.WriteLine("member " + member.Name, Category.Info);
-			return TestRunState.Error;
+			testListener.TestFinished(new TestResult { Name = member.Name, State = TestState.Passed, TotalTests = 1 });
+			return TestRunState.Success;
 		}
 	}
 }

@@ -29,6 +29,9 @@ namespace AlneRio.Services.TestRunner {
 		const string danishWordAt = "ved";
 		const string danishWordsInLine = "i {0}:linje {1}";
 
+		// Mono's frames have no word for the line: "at N.C.M () [0x00001] in C.cs:12".
+		const string monoWordsInLine = "in {0}:{1}";
+
 		// cached provider.
 		private static StackFrameParser provider;
 
@@ -74,6 +77,8 @@ namespace AlneRio.Services.TestRunner {
 				inFileLineNumber += @"|" + "(" + germanWordsInLine + ")";
 				// danish.
 				inFileLineNumber += @"|" + "(" + danishWordsInLine + ")";
+				// mono.
+				inFileLineNumber += @"|" + "(" + monoWordsInLine + ")";
 
 				// build regex
 				inFileLineNumber = string.Format(inFileLineNumber, @"(?<fileName>.+)", @"(?<lineNumber>\d+)");
@@ -270,11 +275,12 @@ namespace AlneRio.Services.TestRunner {
                         wordsInLine = (string) method.Invoke(null, new object[] {"StackTrace_InFileLineNumber"});
 					}
 
-					// fall back to default English values if failed to find localized ones
-					if (wordAt == null) {
+					// fall back to default English values if failed to find localized ones (Mono
+					// answers a missing resource with its name)
+					if (wordAt == null || wordAt == "Word_At") {
                         wordAt = defaultWordAt;
 					}
-					if (wordsInLine == null) {
+					if (wordsInLine == null || wordsInLine == "StackTrace_InFileLineNumber") {
                         wordsInLine = defaultWordsInLine;
 					}
 

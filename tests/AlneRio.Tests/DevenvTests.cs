@@ -1,0 +1,94 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace AlneRio.Tests
+{
+	/// <summary>
+	/// The product as its user starts it: the Visual Studio stand-in loads the package from the
+	/// install folder, opens the sample solution and carries out the user's actions.
+	/// </summary>
+	public class DevenvTests
+	{
+		static readonly string root = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(DevenvTests).Assembly.Location), "..", "..", "..", "..", ".."));
+		static readonly string samples = Path.Combine(root, "tests", "Samples");
+
+		public static string Devenv(params string[] args)
+		{
+			var devenv = Path.Combine(root, "stubs", "VisualStudio", "bin", "devenv.exe");
+			var info = new ProcessStartInfo("mono", "--debug \"" + devenv + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\"")))
+			{
+				UseShellExecute = false,
+				RedirectStandardOutput = true,
+				RedirectStandardError = true,
+				WorkingDirectory = root,
+			};
+			info.EnvironmentVariables["MONO_IOMAP"] = "all";
+			// A cached runner process that devenv started keeps the output open after devenv has
+			// ended, so the output is read up to devenv's last line.
+			var output = new System.Text.StringBuilder();
+			var ended = new System.Threading.ManualResetEvent(false);
+			using (var process = new Process { StartInfo = info })
+			{
+				DataReceivedEventHandler read = (sender, e) =>
+				{
+					lock (output) output.AppendLine(e.Data);
+					if (e.Data == "------ End ------") ended.Set();
+				};
+				process.OutputDataReceived += read;
+				process.ErrorDataReceived += read;
+				process.Start();
+				process.BeginOutputReadLine();
+				process.BeginErrorReadLine();
+				ended.WaitOne(120000);
+				lock (output) return output.ToString();
+			}
+		}
+
+		/// <summary>
+		/// "file:line:column" of the first line of a sample file that holds the text.
+		/// </summary>
+		public static string Caret(string file, string text)
+		{
+			var path = Path.Combine(samples, file);
+			return path + ":" + (Array.FindIndex(File.ReadAllLines(path), line => line.Contains(text)) + 1) + ":" + 20;
+		}
+
+		static string runTests(string file, string text) =>
+			Devenv(Path.Combine(samples, "Samples.sln"), "--caret", Caret(file, text), "--command", "RunTests");
+
+		[Fact]
+		public void RunTests_AtAPassingAdHocMethod()
+		{
+			var output = runTests("AdHocSample/Samples.cs", "public static int Add()");
+
+			Assert.Contains("------ Test started: Assembly: AdHocSample.dll ------", output);
+			Assert.Contains("1 passed, 0 failed, 0 skipped", output);
+			Assert.Contains("------ Status bar: 1 Passed, 0 Failed, 0 Skipped", output);
+		}
+
+		[Fact]
+		public void RunTests_AtAFailingAdHocMethod_PutsTheFailureInTheErrorList()
+		{
+			var output = runTests("AdHocSample/Samples.cs", "public void Fail()");
+
+			Assert.Contains("0 passed, 1 failed, 0 skipped", output);
+			Assert.Contains("------ Status bar: 0 Passed, 1 Failed, 0 Skipped", output);
+			var line = Caret("AdHocSample/Samples.cs", "public void Fail()").Split(':')[1];
+			Assert.Contains(Path.Combine(samples, "AdHocSample", "Samples.cs") + "(" + line + "): Test 'M:AdHocSample.Calculator.Fail' failed: boom", output);
+		}
+
+		[Fact]
+		public void RunTests_InAClassOfAnAssemblyWithACustomRunner()
+		{
+			var output = runTests("CustomSample/SampleRunner.cs", "class SampleRunner");
+
+			Assert.Contains("------ Test started: Assembly: CustomSample.dll ------", output);
+			Assert.Contains("Info: member SampleRunner", output);
+			Assert.Contains("1 passed, 0 failed, 0 skipped", output);
+			Assert.Contains("(Custom).", output);
+		}
+	}
+}
