@@ -29,8 +29,59 @@ namespace VisualStudio
         public string Language => Languages.CSharp;
         public object Parent => project.Proxy;
         public object DTE => project.DTE;
-        public object CodeElements => new Items(typeof(EnvDTE.CodeElements),
-            () => project.AllItems().Where(i => i.Code != null).SelectMany(i => i.Code.Elements)).Proxy;
+        /// <summary>
+        /// The project's elements; a namespace is one element, whatever files declare it.
+        /// </summary>
+        public object CodeElements => new Items(typeof(EnvDTE.CodeElements), () => Members(""), e => elementName(e)).Proxy;
+
+        internal static string elementName(StandIn element) => ((CodeElement)element.Proxy).Name;
+
+        List<CodeElementStandIn> files() => project.AllItems().Where(i => i.Code != null).SelectMany(i => i.Code.Elements).ToList();
+
+        /// <summary>
+        /// The namespaces just inside a namespace ("" for the global one), then the other elements
+        /// that it declares.
+        /// </summary>
+        internal IEnumerable<StandIn> Members(string fullName)
+        {
+            var declared = files().SelectMany(e => e.Self()).Where(e => e.Kind == vsCMElement.vsCMElementNamespace).ToList();
+            string prefix = fullName == "" ? "" : fullName + ".";
+            var namespaces = declared.Select(n => n.FullName).Where(n => n.StartsWith(prefix))
+                .Select(n => prefix + n.Substring(prefix.Length).Split('.')[0]).Distinct()
+                .Select(n => (StandIn)new NamespaceStandIn(this, n));
+            var others = fullName == "" ? files().Where(e => e.Kind != vsCMElement.vsCMElementNamespace)
+                : declared.Where(n => n.FullName == fullName).SelectMany(n => n.MemberList).Where(e => e.Kind != vsCMElement.vsCMElementNamespace);
+            return namespaces.Concat(others).ToList();
+        }
+
+        internal CodeElementStandIn Declaration(string fullName) =>
+            files().SelectMany(e => e.Self()).First(e => e.Kind == vsCMElement.vsCMElementNamespace && e.FullName == fullName);
+    }
+
+    /// <summary>
+    /// A namespace as the project's code model shows it.
+    /// </summary>
+    public class NamespaceStandIn : StandIn
+    {
+        readonly CodeModelStandIn codeModel;
+
+        public NamespaceStandIn(CodeModelStandIn codeModel, string fullName) : base(typeof(CodeElement), typeof(CodeNamespace))
+        {
+            this.codeModel = codeModel;
+            FullName = fullName;
+        }
+
+        public string FullName { get; }
+        public string Name => FullName.Split('.').Last();
+        public vsCMElement Kind => vsCMElement.vsCMElementNamespace;
+        public string Language => Languages.CSharp;
+        public bool IsCodeType => false;
+        public vsCMInfoLocation InfoLocation => vsCMInfoLocation.vsCMInfoLocationProject;
+        public object Members => new Items(typeof(EnvDTE.CodeElements), () => codeModel.Members(FullName), CodeModelStandIn.elementName).Proxy;
+        public object Children => Members;
+        public object DTE => codeModel.DTE;
+        public object ProjectItem => codeModel.Declaration(FullName).ProjectItem;
+        public object GetStartPoint(vsCMPart part) => codeModel.Declaration(FullName).GetStartPoint(part);
     }
 
     public class FileCodeModelStandIn : StandIn

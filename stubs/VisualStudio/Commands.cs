@@ -71,7 +71,10 @@ namespace VisualStudio
         public string LocalizedName { get; }
         public string Guid => Group.ToString("B").ToUpperInvariant();
         public int ID => Id;
-        public bool IsAvailable => true;
+        /// <summary>
+        /// Build.BuildSelection needs a project in the selection.
+        /// </summary>
+        public bool IsAvailable => !(Group == new Guid(Dte.StandardCommandSet97) && Id == Dte.BuildSelection) || dte.SelectedProjects().Any();
         public object DTE => dte.Proxy;
         public void Delete() { }
 

@@ -93,7 +93,14 @@ namespace VisualStudio
         public object Parent => Document.Proxy;
         public object DTE => Document.DocumentModel?.DTE;
         public object CreateEditPoint() => new TextPointStandIn(Document, Line, LineCharOffset).Proxy;
-        public bool TryToShow(vsPaneShowHow how, object pointOrCount) => true;
+        /// <summary>
+        /// Shows the point: its document's window comes to the front.
+        /// </summary>
+        public bool TryToShow(vsPaneShowHow how, object pointOrCount)
+        {
+            Document.DocumentModel?.Activate();
+            return true;
+        }
         public void MoveToLineAndOffset(int line, int offset) { Line = line; LineCharOffset = offset; }
         public void MoveToPoint(TextPoint point) { Line = point.Line; LineCharOffset = point.LineCharOffset; }
         public void StartOfDocument() { Line = 1; LineCharOffset = 1; }

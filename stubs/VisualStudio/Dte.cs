@@ -28,7 +28,8 @@ namespace VisualStudio
         public readonly EventsStandIn EventsModel = new EventsStandIn();
         public readonly UIHierarchyStandIn SolutionExplorer;
         public readonly Dictionary<Guid, object> Services = new Dictionary<Guid, object>();
-        public WindowStandIn Active;
+        WindowStandIn active;
+        public DocumentStandIn LastDocument;
         public PackageCommands Package;
 
         public Dte() : base(typeof(DTE), typeof(_DTE), typeof(DTE2), typeof(Microsoft.VisualStudio.OLE.Interop.IServiceProvider))
@@ -55,8 +56,17 @@ namespace VisualStudio
         public object Commands => CommandTable.Proxy;
         public object Events => EventsModel.Proxy;
         public object MainWindow => new WindowStandIn(this, "{MainWindow}", "Visual Studio", null).Proxy;
+        /// <summary>
+        /// The active window; the active document is the one that was active last.
+        /// </summary>
+        public WindowStandIn Active
+        {
+            get => active;
+            set { active = value; LastDocument = value.Document ?? LastDocument; }
+        }
+
         public object ActiveWindow => Active.Proxy;
-        public object ActiveDocument => Active.Document?.Proxy;
+        public object ActiveDocument => LastDocument?.Proxy;
         public object Documents => new Items(typeof(Documents), () => DocumentList, d => ((DocumentStandIn)d).Name).Proxy;
         public object Windows => new WindowsStandIn(this).Proxy;
         public object ToolWindows => null;
@@ -86,6 +96,9 @@ namespace VisualStudio
 
         public DocumentStandIn FindDocument(string path) => DocumentList.FirstOrDefault(d => d.FullName == path);
 
+        /// <summary>
+        /// Opens a document in a window; like Visual Studio, this does not activate the window.
+        /// </summary>
         public DocumentStandIn OpenDocument(ProjectItemStandIn item)
         {
             var document = FindDocument(item.FullPath);
@@ -94,7 +107,6 @@ namespace VisualStudio
                 document = new DocumentStandIn(this, item);
                 DocumentList.Add(document);
             }
-            Active = document.Window;
             return document;
         }
 
@@ -312,7 +324,12 @@ namespace VisualStudio
             if (!handled && FileName != null && File.Exists(FileName))
             {
                 var item = dte.SolutionModel.FindItem(FileName);
-                if (item != null) dte.OpenDocument(item).SelectionModel.MoveToLineAndOffset(Line, 1, false);
+                if (item != null)
+                {
+                    var document = dte.OpenDocument(item);
+                    document.SelectionModel.MoveToLineAndOffset(Line, 1, false);
+                    dte.Active = document.Window;
+                }
             }
         }
 
@@ -382,7 +399,7 @@ namespace VisualStudio
         public vsBuildState State = vsBuildState.vsBuildStateNotStarted;
         public vsBuildState BuildState => State;
         public int LastBuildInfo { get; set; }
-        public object ActiveConfiguration => new SolutionConfigurationStandIn().Proxy;
+        public object ActiveConfiguration => new SolutionConfigurationStandIn(solution).Proxy;
         public object Parent => solution.Proxy;
         public void Build(bool waitForBuildToFinish) => solution.Dte.Build(solution.ProjectList);
         public void BuildProject(string solutionConfiguration, string projectUniqueName, bool waitForBuildToFinish) =>
@@ -391,11 +408,23 @@ namespace VisualStudio
 
     public class SolutionConfigurationStandIn : StandIn
     {
-        public SolutionConfigurationStandIn() : base(typeof(SolutionConfiguration))
+        readonly SolutionStandIn solution;
+
+        public SolutionConfigurationStandIn(SolutionStandIn solution) : base(typeof(SolutionConfiguration))
         {
+            this.solution = solution;
         }
 
         public string Name => "Debug";
+
+        /// <summary>
+        /// Every project of the solution is built in its configuration.
+        /// </summary>
+        public object SolutionContexts => new Items(typeof(EnvDTE.SolutionContexts),
+            () => solution.ProjectList.Select(p => (StandIn)new Fake(new Dictionary<string, Func<object[], object>> {
+                ["get_ProjectName"] = a => p.UniqueName,
+                ["get_ShouldBuild"] = a => true,
+            }, typeof(SolutionContext))), c => ((SolutionContext)c.Proxy).ProjectName).Proxy;
     }
 
     public class SelectedItemStandIn : StandIn
@@ -424,7 +453,9 @@ namespace VisualStudio
         public object OpenFile(string fileName, string viewKind)
         {
             var item = dte.SolutionModel.FindItem(fileName) ?? throw new ArgumentException("Not in the solution: " + fileName);
-            return dte.OpenDocument(item).Window.Proxy;
+            var document = dte.OpenDocument(item);
+            dte.Active = document.Window;
+            return document.Window.Proxy;
         }
     }
 }

@@ -17,7 +17,7 @@ namespace VisualStudio
         public readonly List<ProjectStandIn> ProjectList = new List<ProjectStandIn>();
         public readonly SolutionBuildStandIn Build;
 
-        public SolutionStandIn(Dte dte, string path) : base(typeof(Solution), typeof(_Solution))
+        public SolutionStandIn(Dte dte, string path) : base(typeof(Solution), typeof(_Solution), typeof(System.Collections.IEnumerable))
         {
             Dte = dte;
             Path = System.IO.Path.GetFullPath(path);
@@ -42,6 +42,7 @@ namespace VisualStudio
         public string FileName => Path;
         public bool IsOpen => true;
         public int Count => ProjectList.Count;
+        public System.Collections.IEnumerator GetEnumerator() => ProjectList.Select(p => p.Proxy).ToList().GetEnumerator();
         public object Projects => new Items(typeof(Projects), () => ProjectList, p => ((ProjectStandIn)p).Name) { Parent = Proxy }.Proxy;
         public object Item(object index) => new Items(typeof(Projects), () => ProjectList, p => ((ProjectStandIn)p).Name).Item(index);
         public object SolutionBuild => Build.Proxy;

@@ -62,7 +62,11 @@ namespace VisualStudio
                     var answer = GetType().GetMethods(BindingFlags.Public | BindingFlags.Instance)
                         .FirstOrDefault(m => m.Name == method.Name && m.GetParameters().Length == args.Length);
                     if (answer != null)
+                    {
+                        for (int i = 0; i < args.Length; i++)
+                            if (args[i] == Missing.Value) args[i] = null;
                         result = answer.Invoke(this, args);
+                    }
                     else
                     {
                         if (TraceCalls)

@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Reflection;
 using AlneRio.AdHoc.TestRunner;
 using AlneRio.Framework;
@@ -18,7 +19,7 @@ namespace AlneRio.Tests
 			Assert.Equal(TestRunState.Success, runner.RunAssembly(listener, assembly));
 			Assert.Equal(TestRunState.Failure, runner.RunNamespace(listener, assembly, "CustomSample"));
 			Assert.Equal(TestRunState.Success, runner.RunMember(listener, assembly, member));
-			Assert.Equal(new[] { "Info: assembly CustomSample", "Info: namespace CustomSample", "Info: member RunAssembly" }, listener.Lines);
+			Assert.Equal(new[] { "Info: assembly CustomSample", "Info: namespace CustomSample", "Info: member RunAssembly" }, listener.Lines.Where(l => l.StartsWith("Info")));
 		}
 
 		[Fact]

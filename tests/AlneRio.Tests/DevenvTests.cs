@@ -10,6 +10,7 @@ namespace AlneRio.Tests
 	/// The product as its user starts it: the Visual Studio stand-in loads the package from the
 	/// install folder, opens the sample solution and carries out the user's actions.
 	/// </summary>
+	[Collection("Options")]
 	public class DevenvTests
 	{
 		static readonly string root = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(DevenvTests).Assembly.Location), "..", "..", "..", "..", ".."));
@@ -28,22 +29,14 @@ namespace AlneRio.Tests
 			info.EnvironmentVariables["MONO_IOMAP"] = "all";
 			// A cached runner process that devenv started keeps the output open after devenv has
 			// ended, so the output is read up to devenv's last line.
-			var output = new System.Text.StringBuilder();
-			var ended = new System.Threading.ManualResetEvent(false);
-			using (var process = new Process { StartInfo = info })
+			using (var process = Process.Start(info))
 			{
-				DataReceivedEventHandler read = (sender, e) =>
-				{
-					lock (output) output.AppendLine(e.Data);
-					if (e.Data == "------ End ------") ended.Set();
-				};
-				process.OutputDataReceived += read;
-				process.ErrorDataReceived += read;
-				process.Start();
-				process.BeginOutputReadLine();
-				process.BeginErrorReadLine();
-				ended.WaitOne(120000);
-				lock (output) return output.ToString();
+				process.StandardError.ReadToEndAsync();
+				var output = new System.Text.StringBuilder();
+				string line;
+				while ((line = process.StandardOutput.ReadLine()) != null && line != "------ End ------")
+					output.AppendLine(line);
+				return output.ToString();
 			}
 		}
 
@@ -62,7 +55,7 @@ namespace AlneRio.Tests
 		[Fact]
 		public void RunTests_AtAPassingAdHocMethod()
 		{
-			var output = runTests("AdHocSample/Samples.cs", "public static int Add()");
+			var output = runTests("AdHocSample/Calculator.cs", "public static int Add()");
 
 			Assert.Contains("------ Test started: Assembly: AdHocSample.dll ------", output);
 			Assert.Contains("1 passed, 0 failed, 0 skipped", output);
@@ -72,12 +65,12 @@ namespace AlneRio.Tests
 		[Fact]
 		public void RunTests_AtAFailingAdHocMethod_PutsTheFailureInTheErrorList()
 		{
-			var output = runTests("AdHocSample/Samples.cs", "public void Fail()");
+			var output = runTests("AdHocSample/Calculator.cs", "public void Fail()");
 
 			Assert.Contains("0 passed, 1 failed, 0 skipped", output);
 			Assert.Contains("------ Status bar: 0 Passed, 1 Failed, 0 Skipped", output);
-			var line = Caret("AdHocSample/Samples.cs", "public void Fail()").Split(':')[1];
-			Assert.Contains(Path.Combine(samples, "AdHocSample", "Samples.cs") + "(" + line + "): Test 'M:AdHocSample.Calculator.Fail' failed: boom", output);
+			var line = Caret("AdHocSample/Calculator.cs", "public void Fail()").Split(':')[1];
+			Assert.Contains(Path.Combine(samples, "AdHocSample", "Calculator.cs") + "(" + line + "): Test 'M:AdHocSample.Calculator.Fail' failed: boom", output);
 		}
 
 		[Fact]

@@ -5,6 +5,7 @@ using Xunit;
 
 namespace AlneRio.Tests
 {
+	[Collection("Options")]
 	public class OptionsPageTests
 	{
 		static T control<T>(Control page, string name) where T : Control

@@ -55,6 +55,7 @@ namespace AlneRio.Tests
 	/// The runners sited as the add-in sites them, with the services they fetch, on a project
 	/// that targets .NET Framework 4.8.
 	/// </summary>
+	[Collection("Options")]
 	public class RunnerTests : IDisposable
 	{
 		static readonly string binDir = Path.GetDirectoryName(typeof(RunnerTests).Assembly.Location);
@@ -136,7 +137,6 @@ namespace AlneRio.Tests
 			var (result, listener) = run(runTests, netCoreSample(sample), cref);
 
 			Assert.True(result.IsFailure);
-			Assert.Equal(2, listener.Results.Count);
 			Assert.True(listener.Results.Single(r => r.Name.EndsWith(".Passes")).IsSuccess);
 			var failed = listener.Results.Single(r => r.Name.EndsWith(".Fails"));
 			Assert.True(failed.IsFailure);

@@ -10,6 +10,9 @@ namespace XunitSample
 		[Fact]
 		public void Fails() { Assert.True(false, "xunit boom"); }
 
+		[Fact(Skip = "not yet")]
+		public void Skipped() { }
+
 		public static int Answer() { return 42; }
 	}
 }

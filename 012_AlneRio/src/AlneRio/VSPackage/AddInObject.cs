@@ -104,9 +104,8 @@ namespace AlneRio.VSPackage
                 this.addIn, ref custom);
         }
 
-        public bool Exec(string cmdName, vsCommandExecOption execOption)
+        public bool Exec(string cmdName, vsCommandExecOption execOption, object customIn = null)
         {
-            object customIn = null;
             object customOut = null;
             bool handled = false;
             this.commandTarget.Exec(cmdName, execOption,

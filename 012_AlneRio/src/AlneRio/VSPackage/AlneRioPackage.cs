@@ -99,7 +99,9 @@ namespace AlneRio.VSPackage
         int IOleCommandTarget.Exec(ref Guid pguidCmdGroup, uint nCmdID, uint nCmdexecopt, IntPtr pvaIn, IntPtr pvaOut)
         {
             Command command = this.findCommand(pguidCmdGroup, nCmdID);
-            this.addInObject.Exec(command.LocalizedName, (vsCommandExecOption)nCmdexecopt);
+            // The command's input, such as the cref of GoToCref, goes on to the add-in.
+            object input = pvaIn == IntPtr.Zero ? null : Marshal.GetObjectForNativeVariant(pvaIn);
+            this.addInObject.Exec(command.LocalizedName, (vsCommandExecOption)nCmdexecopt, input);
             return 0;
         }
 

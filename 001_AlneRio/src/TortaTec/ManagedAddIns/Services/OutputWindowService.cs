@@ -70,8 +70,11 @@ namespace TortaTec.ManagedAddIns.Services {
             OutputWindowPane.Activate();
         }
 
+        /// <summary>
+        /// Shows the window with the add-in's pane; the active window keeps the focus.
+        /// </summary>
         public void BringOutputWindowToFront() {
-            OutputWindow.Activate();
+            OutputWindow.Visible = true;
             OutputWindowPane.Activate();
         }
     }

@@ -1,7 +1,6 @@
+using System;
 using System.ComponentModel;
 using System.Configuration;
-using System.IO;
-using System.Threading;
 using System.Xml;
 using AlneRio.TestRunner.Framework;
 using AlneRio.TestRunner.Server;
@@ -9,12 +8,12 @@ using AlneRio.TestRunner.Server;
 namespace AlneRio.TestRunner.NetCore {
     /// <summary>
     /// Runs a .NET Core test assembly through AlneRio.NetCore.TestRunner.NetCoreTestRunner, which
-    /// starts AlneRio.NetCore.AdHoc and reads its answers; in an AppDomain of its own that carries
-    /// the debug flag and, when sited, the DTE that the debugger is attached with.
+    /// starts AlneRio.NetCore.AdHoc and reads its answers. That runner takes the debug flag and the
+    /// DTE (to attach the debugger with) from its AppDomain's data, which is set for the run.
     /// </summary>
     public class NetCoreTestRunner : Component, ITestRunner, IConfigurationSectionHandler {
         readonly bool debug;
-        AppDomainTestRunner testRunner;
+        AlneRio.NetCore.TestRunner.NetCoreTestRunner testRunner;
 
         public NetCoreTestRunner(bool debug) {
             this.debug = debug;
@@ -25,23 +24,24 @@ namespace AlneRio.TestRunner.NetCore {
         }
 
         public TestRunResult Run(ITestListener testListener, ITraceListener traceListener, string assemblyPath, string testPath) {
-            var type = typeof(AlneRio.NetCore.TestRunner.NetCoreTestRunner);
-            string location = type.Assembly.Location;
-            using (var appDomainTestRunner = new AppDomainTestRunner(location, type.FullName, Path.GetDirectoryName(location), null, ApartmentState.MTA, null)) {
-                appDomainTestRunner.AppDomain.SetData("debug", debug);
-                using (new DTEInitializer(Site, appDomainTestRunner.AppDomain, assemblyPath)) {
-                    testRunner = appDomainTestRunner;
-                    try {
-                        return appDomainTestRunner.Run(testListener, traceListener, assemblyPath, testPath);
-                    } finally {
-                        testRunner = null;
-                    }
-                }
+            AppDomain domain = AppDomain.CurrentDomain;
+            domain.SetData("debug", debug);
+            domain.SetData("DTE", GetService(typeof(EnvDTE.DTE)));
+            try {
+                testRunner = new AlneRio.NetCore.TestRunner.NetCoreTestRunner();
+                var adaptorTestListener = new AdaptorTestListener(testListener, traceListener);
+                var startTime = DateTime.Now;
+                var testRunState = testRunner.Run(adaptorTestListener, assemblyPath, testPath);
+                return AdaptorTestRunnerUtilities.ToTestResultSummary(testRunState, adaptorTestListener, startTime);
+            } finally {
+                testRunner = null;
+                domain.SetData("debug", null);
+                domain.SetData("DTE", null);
             }
         }
 
         public void Abort() {
-            AppDomainTestRunner running = testRunner;
+            var running = testRunner;
             if (running != null) {
                 running.Abort();
             }

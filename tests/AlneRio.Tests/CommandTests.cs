@@ -1,0 +1,143 @@
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using AlneRio.Options;
+using Xunit;
+
+namespace AlneRio.Tests
+{
+	/// <summary>
+	/// The add-in's other commands, each run through the package as the user runs it.
+	/// </summary>
+	[Collection("Options")]
+	public class CommandTests
+	{
+		static readonly string samples = Path.Combine(Path.GetDirectoryName(typeof(CommandTests).Assembly.Location), "..", "..", "..", "..", "Samples");
+		static readonly string solution = Path.GetFullPath(Path.Combine(samples, "Samples.sln"));
+
+		static string devenv(params string[] args) => DevenvTests.Devenv(new[] { solution }.Concat(args).ToArray());
+		static string caret(string text) => DevenvTests.Caret("AdHocSample/Calculator.cs", text);
+
+		[Theory]
+		[InlineData(@"Samples\CustomSample", "Info: assembly CustomSample", "1 passed, 0 failed, 0 skipped")]
+		[InlineData(@"Samples\CustomSample\Checks", "Info: namespace CustomSample.Checks", "0 passed, 1 failed, 0 skipped")]
+		[InlineData(@"Samples\CustomSample\Checks\Check.cs", "Info: member Check", "1 passed, 0 failed, 0 skipped")]
+		[InlineData(@"Samples\CustomSample,Samples\OtherSample", "------ Test started: Assembly: OtherSample.dll ------", "========== Total Tests: 2 passed, 0 failed, 0 skipped")]
+		[InlineData(@"Samples\XunitSample\Facts.cs", "Test 'XunitSample.Facts.Fails' failed: xunit boom", "1 passed, 1 failed, 1 skipped")]
+		[InlineData(@"Samples\AdHocSample\CalculatorTests.cs", "Error: The target type doesn't contain tests from a known test framework or a 'Main' method.", "------ Test started: Assembly: AdHocSample.dll ------")]
+		public void RunTests_OnTheSolutionExplorerSelection(string selection, string line, string summary)
+		{
+			var output = devenv("--select", selection, "--command", "RunTests");
+
+			Assert.True(output.Contains(line) && output.Contains(summary), output);
+		}
+
+		[Fact]
+		public void RunTests_WithNothingSelected_RunsNothing()
+		{
+			Assert.DoesNotContain("Test started", devenv("--command", "RunTests"));
+		}
+
+		[Fact]
+		public void Solution_RunsEveryProjectOfAKnownFramework()
+		{
+			var output = devenv("--command", "Solution");
+
+			Assert.Contains("------ Test started: Assembly: CustomSample.dll ------", output);
+			Assert.Contains("========== Total Tests: 2 passed, 0 failed, 0 skipped", output);
+			Assert.DoesNotContain("AdHocSample.dll", output);
+		}
+
+		[Fact]
+		public void RepeatTestRun_IsDisabledUntilARun_ThenRunsTheSameTargets()
+		{
+			var output = devenv("--command", "RepeatTestRun", "--caret", caret("public static int Add()"), "--command", "RunTests", "--wait",
+				"--caret", caret("public void Fail()"), "--command", "RepeatTestRun");
+
+			Assert.StartsWith("devenv: the command is not available", output);
+			Assert.Contains("1 passed, 0 failed, 0 skipped", output);
+			Assert.DoesNotContain("boom", output);
+		}
+
+		[Fact]
+		public void Abort_IsThereOnlyWhileTesting_AndStopsATestThatLoops()
+		{
+			var output = devenv("--command", "Abort", "--caret", caret("public static void Loop()"), "--command", "RunTests",
+				"--sleep", "3000", "--command", "Abort");
+
+			Assert.Single(Regex.Matches(output, "the command is not available").Cast<Match>());
+			Assert.Contains("------ Test started: Assembly: AdHocSample.dll ------", output);
+			Assert.DoesNotContain("passed,", output);
+		}
+
+		[Fact]
+		public void Build_BuildsTheSelectedProject_OrTheSolution()
+		{
+			var selected = devenv("--select", @"Samples\AdHocSample", "--command", "Build");
+			var solutionBuild = devenv("--command", "Build");
+
+			Assert.Contains("------ Build started: Project: AdHocSample ------", selected);
+			Assert.DoesNotContain("Project: CustomSample", selected);
+			Assert.Contains("------ Status bar: Build succeeded", selected);
+			Assert.Contains("------ Build started: Project: CustomSample ------", solutionBuild);
+		}
+
+		[Fact]
+		public void GoToAssociatedCode_GoesBetweenCodeAndTests()
+		{
+			var tests = devenv("--caret", caret("public static int Add()"), "--command", "GoToAssociatedCode");
+			var code = devenv("--caret", DevenvTests.Caret("AdHocSample/CalculatorTests.cs", "AddsUp"), "--command", "GoToAssociatedCode");
+			var none = devenv("--caret", DevenvTests.Caret("AdHocSample/Samples.cs", "class Program"), "--command", "GoToAssociatedCode");
+
+			Assert.Contains("------ Active document: " + Path.GetFullPath(Path.Combine(samples, "AdHocSample", "CalculatorTests.cs")), tests);
+			Assert.Contains("------ Active document: " + Path.GetFullPath(Path.Combine(samples, "AdHocSample", "Calculator.cs")), code);
+			Assert.Contains("------ Status bar: Couldn't find associated test source file.", none);
+		}
+
+		[Fact]
+		public void GoToCref_OpensTheElement_OrSaysItIsNotThere()
+		{
+			var found = devenv("--input", "M:AdHocSample.Calculator.Fail", "--command", "GoToCref");
+			var missing = devenv("--input", "M:AdHocSample.Calculator.Nope", "--command", "GoToCref");
+
+			var line = caret("public void Fail()").Split(':')[1];
+			Assert.Contains("------ Active document: " + Path.GetFullPath(Path.Combine(samples, "AdHocSample", "Calculator.cs")) + ":" + line + ":15", found);
+			Assert.Contains("Couldn't find cref 'M:AdHocSample.Calculator.Nope' in 'Samples' solution.", missing);
+		}
+
+		[Fact]
+		public void GeneralOptions_AreSavedInHKCU_AndReadByTheRuns()
+		{
+			try
+			{
+				var output = devenv("--options", @"AlneRio.Net\General", "Cache test process between test runs=false",
+					"Hide Trace/Debug messages when running all tests in project/solution=false",
+					"--caret", caret("ProcessId()"), "--command", "RunTests", "--print", "--command", "RunTests", "--print",
+					"--select", @"Samples\CustomSample", "--command", "RunTests");
+				var reread = devenv("--options", @"AlneRio.Net\General");
+
+				Assert.Contains("[ ] Cache test process between test runs", output);
+				Assert.False(new OptionPageProperties(OptionPageProperties.OptionsRegistryRoot).CacheProcess);
+				var processIds = Regex.Matches(output, @"------ Test started: Assembly: AdHocSample.dll ------\s+(\d+)").Cast<Match>().Select(m => m.Groups[1].Value).ToList();
+				Assert.Equal(2, processIds.Count);
+				Assert.NotEqual(processIds[0], processIds[1]);
+				Assert.Contains("output of assembly CustomSample", output);
+				Assert.Contains("[ ] Hide Trace/Debug messages when running all tests in project/solution", reread);
+			}
+			finally
+			{
+				Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(OptionPageProperties.OptionsRegistryRoot, false);
+			}
+		}
+
+		[Fact]
+		public void SkippedTests_GoToTheTaskList_AndNavigateToTheirCode()
+		{
+			var output = devenv("--select", @"Samples\XunitSample\Facts.cs", "--command", "RunTests", "--wait", "--navigate-task", "1");
+
+			Assert.Contains("------ Task List ------\nXunitSample.Facts.Skipped: not yet", output.Replace("\r", ""));
+			var line = DevenvTests.Caret("XunitSample/Facts.cs", "public void Skipped()").Split(':')[1];
+			Assert.Contains("------ Active document: " + Path.GetFullPath(Path.Combine(samples, "XunitSample", "Facts.cs")) + ":" + line + ":", output);
+		}
+	}
+}

@@ -1,0 +1,6 @@
+namespace CustomSample.Checks
+{
+	public class Check
+	{
+	}
+}
