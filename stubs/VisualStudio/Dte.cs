@@ -38,6 +38,7 @@ namespace VisualStudio
             TaskList = new TaskListStandIn(this);
             SolutionExplorer = new UIHierarchyStandIn(this);
             CommandTable = new CommandsStandIn(this);
+            DebuggerModel = new DebuggerStandIn(this);
             OutputWindow = new WindowStandIn(this, Constants.vsWindowKindOutput, "Output", Output);
             ErrorListWindow = new WindowStandIn(this, "{D78612C7-9962-4B83-95D9-268046DAD23A}", "Error List", ErrorList);
             TaskListWindow = new WindowStandIn(this, Constants.vsWindowKindTaskList, "Task List", TaskList);
@@ -72,7 +73,8 @@ namespace VisualStudio
         public object ToolWindows => null;
         public object ItemOperations => new ItemOperationsStandIn(this).Proxy;
         public object SourceControl => null;
-        public object Debugger => null;
+        public readonly DebuggerStandIn DebuggerModel;
+        public object Debugger => DebuggerModel.Proxy;
 
         public object ActiveSolutionProjects => SelectedProjects().Select(p => p.Proxy).ToArray();
         public object SelectedItems => new Items(typeof(SelectedItems),

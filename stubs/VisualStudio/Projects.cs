@@ -230,6 +230,7 @@ namespace VisualStudio
         public object Owner => project.Proxy;
         public object Properties => new PropertiesStandIn(new Dictionary<string, Func<object>> {
             ["OutputPath"] = () => project.OutputPath,
+            ["EnableUnmanagedDebugging"] = () => false,
         }).Proxy;
         public object OutputGroups => new Items(typeof(OutputGroups), () => new[] { new OutputGroupStandIn(project) }).Proxy;
     }

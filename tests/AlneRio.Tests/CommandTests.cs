@@ -32,6 +32,19 @@ namespace AlneRio.Tests
 			Assert.True(output.Contains(line) && output.Contains(summary), output);
 		}
 
+		[Theory]
+		[InlineData("Client")]
+		[InlineData("NewProcess")]
+		[InlineData("Server")]
+		[InlineData("Debugger")]
+		public void TestWith_RunsTheTestWithThatRunner(string command)
+		{
+			var output = devenv("--caret", caret("public static int Add()"), "--command", command);
+
+			Assert.Contains("1 passed, 0 failed, 0 skipped", output);
+			Assert.Equal(command == "Debugger", Regex.IsMatch(output, @"------ Debugger: attached to \d+ \(.*\) with Managed \(.NET Framework\)\s+------ Debugger: detached from \d+"));
+		}
+
 		[Fact]
 		public void RunTests_WithNothingSelected_RunsNothing()
 		{
