@@ -46,6 +46,37 @@ namespace AlneRio.Tests
 		}
 
 		[Fact]
+		public void TypeMock_IsThereOnlyWhereItIsInstalled_AndSwitchesItsProfilerOffForOtherProjects()
+		{
+			var hidden = devenv("--command", "TypeMock");
+			var installDir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "TypeMock"));
+			var keys = new[] {
+				Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SOFTWARE\" + (System.IntPtr.Size == 8 ? @"Wow6432Node\" : "") + @"TypeMock\TypeMock.NET"),
+				Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"SOFTWARE\TypeMock\TypeMock.NET") };
+			foreach (var key in keys)
+			{
+				key.SetValue("InstallDir", installDir.FullName);
+				key.SetValue("CurrentVersion", "8.0.0");
+				key.Close();
+			}
+			try
+			{
+				var output = DevenvTests.Devenv(new[] { solution, "--caret", caret("public static string Profiling()"), "--command", "TypeMock" },
+					new System.Collections.Generic.Dictionary<string, string> {
+						["COR_PROFILER"] = "{B146457E-9AED-4624-B1E5-968D274416EC}", ["COR_ENABLE_PROFILING"] = "0x1" });
+
+				Assert.StartsWith("devenv: the command is not available", hidden);
+				Assert.Contains("1 passed, 0 failed, 0 skipped", output);
+				Assert.Contains("0x0", output);
+			}
+			finally
+			{
+				Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\" + (System.IntPtr.Size == 8 ? @"Wow6432Node\" : "") + "TypeMock", false);
+				Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(@"SOFTWARE\TypeMock", false);
+			}
+		}
+
+		[Fact]
 		public void RunTests_WithNothingSelected_RunsNothing()
 		{
 			Assert.DoesNotContain("Test started", devenv("--command", "RunTests"));

@@ -16,7 +16,9 @@ namespace AlneRio.Tests
 		static readonly string root = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(DevenvTests).Assembly.Location), "..", "..", "..", "..", ".."));
 		static readonly string samples = Path.Combine(root, "tests", "Samples");
 
-		public static string Devenv(params string[] args)
+		public static string Devenv(params string[] args) => Devenv(args, null);
+
+		public static string Devenv(string[] args, System.Collections.Generic.Dictionary<string, string> environment)
 		{
 			var devenv = Path.Combine(root, "stubs", "VisualStudio", "bin", "devenv.exe");
 			var info = new ProcessStartInfo("mono", "--debug \"" + devenv + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\"")))
@@ -27,6 +29,8 @@ namespace AlneRio.Tests
 				WorkingDirectory = root,
 			};
 			info.EnvironmentVariables["MONO_IOMAP"] = "all";
+			foreach (var variable in environment ?? new System.Collections.Generic.Dictionary<string, string>())
+				info.EnvironmentVariables[variable.Key] = variable.Value;
 			// A cached runner process that devenv started keeps the output open after devenv has
 			// ended, so the output is read up to devenv's last line.
 			using (var process = Process.Start(info))

@@ -11,6 +11,18 @@ namespace AdHocSample
 
 		public string Name { get { return "calc"; } }
 
+		/// <summary>
+		/// COR_ENABLE_PROFILING, under every spelling (Windows does not tell them apart).
+		/// </summary>
+		public static string Profiling()
+		{
+			var values = new System.Collections.Generic.List<string>();
+			foreach (System.Collections.DictionaryEntry variable in Environment.GetEnvironmentVariables())
+				if (string.Equals((string)variable.Key, "COR_ENABLE_PROFILING", StringComparison.OrdinalIgnoreCase)) values.Add((string)variable.Value);
+			values.Sort();
+			return string.Join(",", values);
+		}
+
 		public static int ProcessId() { return System.Diagnostics.Process.GetCurrentProcess().Id; }
 
 		public static void Loop() { while (true) System.Threading.Thread.Sleep(10); }
