@@ -77,6 +77,32 @@ namespace AlneRio.Tests
 		}
 
 		[Fact]
+		public void GuiApplication_IsThereOnlyWhereItIsRegistered_AndOpensTheSelectedProject()
+		{
+			var hidden = devenv("--select", @"Samples\AdHocSample", "--command", "NUnit");
+			var gui = Path.GetFullPath(Path.Combine(samples, "..", "..", "stubs", "NUnitGui", "bin", "nunit.exe"));
+			using (var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\TortaTec\AlneRio.NET\TestRunners\NUnitGui"))
+			{
+				key.SetValue("ApplicationName", "NUnit");
+				key.SetValue("Application", gui);
+				key.SetValue("TargetFrameworkAssemblyName", "nunit.framework");
+			}
+			try
+			{
+				var output = devenv("--select", @"Samples\AdHocSample", "--command", "NUnit", "--sleep", "3000");
+				var noProject = devenv("--command", "NUnit");
+
+				Assert.StartsWith("devenv: the command is not available", hidden);
+				Assert.Contains("NUnit GUI stand-in: opened " + Path.GetFullPath(Path.Combine(samples, "AdHocSample", "bin", "Debug", "net48", "AdHocSample.dll")), output);
+				Assert.Contains("Please select a project.", noProject);
+			}
+			finally
+			{
+				Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(@"Software\TortaTec\AlneRio.NET\TestRunners", false);
+			}
+		}
+
+		[Fact]
 		public void RunTests_WithNothingSelected_RunsNothing()
 		{
 			Assert.DoesNotContain("Test started", devenv("--command", "RunTests"));
@@ -106,12 +132,21 @@ namespace AlneRio.Tests
 		[Fact]
 		public void Abort_IsThereOnlyWhileTesting_AndStopsATestThatLoops()
 		{
-			var output = devenv("--command", "Abort", "--caret", caret("public static void Loop()"), "--command", "RunTests",
-				"--sleep", "3000", "--command", "Abort");
+			try
+			{
+				// In a process of its own, which Abort ends.
+				var output = devenv("--options", @"AlneRio.Net\General", "Cache test process between test runs=false",
+					"--command", "Abort", "--caret", caret("public static void Loop()"), "--command", "RunTests",
+					"--sleep", "3000", "--command", "Abort");
 
-			Assert.Single(Regex.Matches(output, "the command is not available").Cast<Match>());
-			Assert.Contains("------ Test started: Assembly: AdHocSample.dll ------", output);
-			Assert.DoesNotContain("passed,", output);
+				Assert.True(Regex.Matches(output, "the command is not available").Count == 1, output);
+				Assert.Contains("------ Test started: Assembly: AdHocSample.dll ------", output);
+				Assert.DoesNotContain("passed,", output);
+			}
+			finally
+			{
+				Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(OptionPageProperties.OptionsRegistryRoot, false);
+			}
 		}
 
 		[Fact]

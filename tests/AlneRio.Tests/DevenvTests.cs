@@ -18,7 +18,17 @@ namespace AlneRio.Tests
 
 		public static string Devenv(params string[] args) => Devenv(args, null);
 
+		/// <summary>
+		/// devenv's report. A devenv that could not start (its X display refused it) is started once
+		/// more.
+		/// </summary>
 		public static string Devenv(string[] args, System.Collections.Generic.Dictionary<string, string> environment)
+		{
+			var output = devenv(args, environment);
+			return output.Contains("Could not open display") ? devenv(args, environment) : output;
+		}
+
+		static string devenv(string[] args, System.Collections.Generic.Dictionary<string, string> environment)
 		{
 			var devenv = Path.Combine(root, "stubs", "VisualStudio", "bin", "devenv.exe");
 			var info = new ProcessStartInfo("mono", "--debug \"" + devenv + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\"")))
@@ -35,11 +45,14 @@ namespace AlneRio.Tests
 			// ended, so the output is read up to devenv's last line.
 			using (var process = Process.Start(info))
 			{
-				process.StandardError.ReadToEndAsync();
+				var error = process.StandardError.ReadToEndAsync();
 				var output = new System.Text.StringBuilder();
 				string line;
 				while ((line = process.StandardOutput.ReadLine()) != null && line != "------ End ------")
 					output.AppendLine(line);
+				// devenv that ended early says why on its error output.
+				if (line == null)
+					output.Append(error.Result);
 				return output.ToString();
 			}
 		}
