@@ -46,6 +46,17 @@ namespace AlneRio.Tests
 		}
 
 		[Fact]
+		public void Server_HandsVisualStudiosDteToAnAdHocMethod()
+		{
+			var dteCaret = DevenvTests.Caret("AdHocSample/CalculatorTests.cs", "SolutionOf");
+			var inProcess = devenv("--caret", dteCaret, "--command", "Server");
+			var outOfProcess = devenv("--caret", dteCaret, "--command", "RunTests");
+
+			Assert.Contains("------ Test started: Assembly: AdHocSample.dll ------\n" + solution + "\n", inProcess.Replace("\r", ""));
+			Assert.Contains("------ Test started: Assembly: AdHocSample.dll ------\nno DTE\n", outOfProcess.Replace("\r", ""));
+		}
+
+		[Fact]
 		public void TypeMock_IsThereOnlyWhereItIsInstalled_AndSwitchesItsProfilerOffForOtherProjects()
 		{
 			var hidden = devenv("--command", "TypeMock");

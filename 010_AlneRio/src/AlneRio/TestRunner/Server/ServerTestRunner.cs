@@ -139,14 +139,15 @@ namespace AlneRio.TestRunner.Server {
                                 case AlneRio.Configuration.TestRunnerType.Resident:
 
                                     // Resident runners come from the shared cache and outlive this
-                                    // attempt, so they are not disposed here and get no DTE
-                                    // initializer.
+                                    // attempt, so they are not disposed here; the DTE is theirs
+                                    // for this attempt, as the ad-hoc runner's defaults expect.
                                     AppDomainTestRunner residentTestRunner =
                                         _residentTestRunnerCache.GetTestRunner(
                                             testRunnerPath, testRunnerInfo.TypeName, testRunnerInfo.ApartmentState);
 
                                     _testRunner = residentTestRunner;
                                     appDomain = residentTestRunner.AppDomain;
+                                    dteInitializer = new DTEInitializer(this.Site, appDomain, assemblyPath);
                                     break;
 
                                 case AlneRio.Configuration.TestRunnerType.PerDomain:
