@@ -46,10 +46,13 @@ namespace VisualStudio
             Active = SolutionExplorerWindow;
         }
 
-        public string Version => "17.0";
+        /// <summary>
+        /// 17.0, or the version that VisualStudioVersion names, as if that Visual Studio were started.
+        /// </summary>
+        public string Version => Environment.GetEnvironmentVariable("VisualStudioVersion") ?? "17.0";
         public string Name => "Microsoft Visual Studio";
         public string Edition => "Enterprise";
-        public string RegistryRoot => @"Software\Microsoft\VisualStudio\17.0";
+        public string RegistryRoot => @"Software\Microsoft\VisualStudio\" + Version;
         public vsIDEMode Mode => vsIDEMode.vsIDEModeDesign;
         public object DTE => Proxy;
         public object Solution => SolutionModel?.Proxy;
@@ -454,7 +457,13 @@ namespace VisualStudio
 
         public object OpenFile(string fileName, string viewKind)
         {
-            var item = dte.SolutionModel.FindItem(fileName) ?? throw new ArgumentException("Not in the solution: " + fileName);
+            var item = dte.SolutionModel.FindItem(fileName);
+            if (item == null)
+            {
+                // A file outside the solution, such as a report, is shown by its own viewer.
+                Console.WriteLine("devenv: opened " + fileName + ": " + File.ReadAllText(fileName).Trim());
+                return null;
+            }
             var document = dte.OpenDocument(item);
             dte.Active = document.Window;
             return document.Window.Proxy;

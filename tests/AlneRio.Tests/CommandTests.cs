@@ -88,6 +88,38 @@ namespace AlneRio.Tests
 		}
 
 		[Fact]
+		public void Coverage_IsThereOnlyWithThePerformanceToolsOfAnEnterpriseEdition_AndOpensItsReport()
+		{
+			var vs14 = new System.Collections.Generic.Dictionary<string, string> { ["VisualStudioVersion"] = "14.0" };
+			var performanceOn17 = devenv("--command", "Performance");
+			var noTools = DevenvTests.Devenv(new[] { solution, "--command", "Coverage" }, vs14);
+			var vs = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "VS14"));
+			var tools = Directory.CreateDirectory(Path.Combine(vs.FullName, "Team Tools", "Performance Tools"));
+			foreach (var tool in new[] { "VSInstr.exe", "VSPerfCmd.exe" })
+				File.Copy(Path.Combine(samples, "..", "..", "stubs", "PerformanceTools", "bin", tool), Path.Combine(tools.FullName, tool), true);
+			Directory.CreateDirectory(Path.Combine(vs.FullName, "SDK", "bin", "NETFX 4.5.1 Tools"));
+			using (var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"Software\Microsoft\VisualStudio\14.0"))
+				key.SetValue("InstallDir", Directory.CreateDirectory(Path.Combine(vs.FullName, "Common7", "IDE")).FullName);
+			using (var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Microsoft SDKs\Windows\v8.1A"))
+				key.SetValue("InstallationFolder", Path.Combine(vs.FullName, "SDK"));
+			try
+			{
+				var output = DevenvTests.Devenv(new[] { solution, "--caret", caret("public static int Add()"), "--command", "Coverage" }, vs14);
+
+				Assert.StartsWith("devenv: the command is not available", performanceOn17);
+				Assert.StartsWith("devenv: the command is not available", noTools);
+				Assert.Contains("VSInstr stand-in: " + Path.GetFullPath(Path.Combine(samples, "AdHocSample", "bin", "Debug", "net48", "AdHocSample.dll")) + " /COVERAGE", output);
+				Assert.Contains("1 passed, 0 failed, 0 skipped", output);
+				Assert.Matches(@"devenv: opened .*Samples@.*\.coverage: VSPerfCmd stand-in report: COVERAGE", output);
+			}
+			finally
+			{
+				Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(@"Software\Microsoft\VisualStudio\14.0", false);
+				Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Microsoft\Microsoft SDKs", false);
+			}
+		}
+
+		[Fact]
 		public void GuiApplication_IsThereOnlyWhereItIsRegistered_AndOpensTheSelectedProject()
 		{
 			var hidden = devenv("--select", @"Samples\AdHocSample", "--command", "NUnit");
