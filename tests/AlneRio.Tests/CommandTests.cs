@@ -120,6 +120,50 @@ namespace AlneRio.Tests
 		}
 
 		[Fact]
+		public void GoToReflector_IsThereOnlyWhereReflectorIsRegistered_AndStartsItWithTheAddIn()
+		{
+			var hidden = devenv("--caret", caret("public static int Add()"), "--command", "Reflector");
+			var reflector = Path.GetFullPath(Path.Combine(samples, "..", "..", "stubs", "Reflector", "Reflector", "bin", "Reflector.exe"));
+			using (var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\TortaTec\AlneRio.NET\Options\Reflector"))
+				key.SetValue("Application", reflector);
+			try
+			{
+				var output = devenv("--caret", caret("public static int Add()"), "--command", "Reflector");
+
+				Assert.StartsWith("devenv: the command is not available", hidden);
+				Assert.Contains("Reflector stand-in: assemblies AdHocSample", output);
+				Assert.Contains("Reflector stand-in: loaded add-in AlneRio.Reflector.VisualStudioPackage", output);
+				// Mono gives no process a main window handle, so the code warns that it found none.
+				Assert.Contains("------ Status bar: Couldn't find the application window for .NET Reflector", output);
+			}
+			finally
+			{
+				Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(@"Software\TortaTec\AlneRio.NET\Options\Reflector", false);
+			}
+		}
+
+		[Fact]
+		public void ReflectorAddIn_GoToSourceCode_LooksForTheParentVisualStudio()
+		{
+			var root = Path.GetFullPath(Path.Combine(samples, "..", ".."));
+			var configuration = Path.Combine(Path.GetTempPath(), "Reflector.cfg");
+			File.WriteAllLines(configuration, new[] { "[AddInManager]", "\"" + Path.Combine(root, "install", "AlneRio.Reflector.dll") + "\"", "",
+				"[AssemblyManager]", "\"" + Path.Combine(samples, "AdHocSample", "bin", "Debug", "net48", "AdHocSample.dll") + "\"" });
+			var info = new System.Diagnostics.ProcessStartInfo("mono", "\"" + Path.Combine(root, "stubs", "Reflector", "Reflector", "bin", "Reflector.exe") +
+				"\" /configuration:\"" + configuration + "\" /select:AdHocSample.Calculator.Add \"/click:Go To Source Code\"") { UseShellExecute = false, RedirectStandardOutput = true };
+			info.EnvironmentVariables["DTE_MainWindow"] = "0";
+
+			using (var process = System.Diagnostics.Process.Start(info))
+			{
+				var output = process.StandardOutput.ReadToEnd();
+
+				Assert.Contains("Reflector stand-in: Browser.MethodDeclaration: Go To Source Code, Toggle &Breakpoint", output);
+				// Visual Studio is looked for in the running object table, which Mono lacks.
+				Assert.Contains("Reflector stand-in: Go To Source Code: System.DllNotFoundException: Ole32.dll", output);
+			}
+		}
+
+		[Fact]
 		public void GuiApplication_IsThereOnlyWhereItIsRegistered_AndOpensTheSelectedProject()
 		{
 			var hidden = devenv("--select", @"Samples\AdHocSample", "--command", "NUnit");

@@ -65,7 +65,7 @@ namespace AlneRio.Reflector {
 						// Instances that fail to answer are logged and skipped, so one
 						// unresponsive environment does not stop the search; null comes back when
 						// none matches.
-						if(dte.MainWindow.HWnd == windowHandle) {
+						if(dte.MainWindow.HWnd == (IntPtr)windowHandle) {
 							return dte;
 						}
 					} catch(Exception ex) {
@@ -171,8 +171,7 @@ namespace AlneRio.Reflector {
         }
 
         private static void _BringDTEInstanceToFront(DTE dte) {
-            // HWnd is an int in EnvDTE, so it is widened to IntPtr for the user32 calls.
-            IntPtr hwnd = new IntPtr(dte.MainWindow.HWnd);
+            IntPtr hwnd = dte.MainWindow.HWnd;
 
             // A minimized window is restored first, since bringing it to the foreground alone
             // would leave it iconic.
