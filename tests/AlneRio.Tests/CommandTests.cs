@@ -100,14 +100,16 @@ namespace AlneRio.Tests
 			Directory.CreateDirectory(Path.Combine(vs.FullName, "SDK", "bin", "NETFX 4.5.1 Tools"));
 			using (var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"Software\Microsoft\VisualStudio\14.0"))
 				key.SetValue("InstallDir", Directory.CreateDirectory(Path.Combine(vs.FullName, "Common7", "IDE")).FullName);
-			using (var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Microsoft SDKs\Windows\v8.1A"))
-				key.SetValue("InstallationFolder", Path.Combine(vs.FullName, "SDK"));
 			try
 			{
+				var noSdk = DevenvTests.Devenv(new[] { solution, "--command", "Coverage" }, vs14);
+				using (var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Microsoft SDKs\Windows\v8.1A"))
+					key.SetValue("InstallationFolder", Path.Combine(vs.FullName, "SDK"));
 				var output = DevenvTests.Devenv(new[] { solution, "--caret", caret("public static int Add()"), "--command", "Coverage" }, vs14);
 
 				Assert.StartsWith("devenv: the command is not available", performanceOn17);
 				Assert.StartsWith("devenv: the command is not available", noTools);
+				Assert.StartsWith("devenv: the command is not available", noSdk);
 				Assert.Contains("VSInstr stand-in: " + Path.GetFullPath(Path.Combine(samples, "AdHocSample", "bin", "Debug", "net48", "AdHocSample.dll")) + " /COVERAGE", output);
 				Assert.Contains("1 passed, 0 failed, 0 skipped", output);
 				Assert.Matches(@"devenv: opened .*Samples@.*\.coverage: VSPerfCmd stand-in report: COVERAGE", output);
