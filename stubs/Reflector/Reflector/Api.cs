@@ -14,7 +14,7 @@ namespace Reflector
 
     public interface IAssemblyBrowser
     {
-        object ActiveItem { get; set; }
+        object ActiveItem { get; }
     }
 
     public interface ICommandBarManager

@@ -39,8 +39,8 @@ namespace Reflector
             var select = option("select");
             if (select != null)
             {
-                services.ActiveItem = assemblies.SelectMany(a => a.GetTypes()).SelectMany(t => t.GetMembers(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static | BindingFlags.DeclaredOnly))
-                    .Where(m => m is MethodBase && m.DeclaringType.FullName + "." + m.Name == select).Select(m => (object)new MethodDeclaration((MethodBase)m)).FirstOrDefault();
+                services.ActiveItem = assemblies.SelectMany(a => a.GetTypes()).SelectMany(t => t.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static | BindingFlags.DeclaredOnly))
+                    .Where(m => m.DeclaringType.FullName + "." + m.Name == select).Select(m => new MethodDeclaration(m)).FirstOrDefault();
                 Console.WriteLine("Reflector stand-in: selected " + (services.ActiveItem == null ? "nothing" : select));
             }
             var click = option("click");
