@@ -262,6 +262,7 @@ namespace VisualStudio
         readonly Dte dte;
         public readonly StringBuilder Text = new StringBuilder();
         readonly TextDocumentStandIn textDocument;
+        readonly List<TaskItemStandIn> items = new List<TaskItemStandIn>();
 
         public OutputWindowPaneStandIn(Dte dte, string name) : base(typeof(OutputWindowPane))
         {
@@ -275,19 +276,34 @@ namespace VisualStudio
         public object TextDocument => textDocument.Proxy;
         public object DTE => dte.Proxy;
         public void OutputString(string text) { lock (Text) Text.Append(text); }
-        public void Clear() { lock (Text) Text.Clear(); }
+
+        /// <summary>
+        /// Clearing the pane also takes away the Error List and Task List items that it put there.
+        /// </summary>
+        public void Clear()
+        {
+            lock (Text) Text.Clear();
+            lock (items)
+            {
+                lock (dte.ErrorList.Items) dte.ErrorList.Items.RemoveAll(items.Contains);
+                lock (dte.TaskList.Items) dte.TaskList.Items.RemoveAll(items.Contains);
+                items.Clear();
+            }
+        }
+
         public void Activate() { }
         public void ForceItemsToTaskList() { }
 
         /// <summary>
         /// The text goes to the pane; the item goes to the Error List, or to the Task List when
-        /// its priority is low.
+        /// its priority is low, and belongs to the pane.
         /// </summary>
         public void OutputTaskItemString(string text, vsTaskPriority priority, string subCategory, vsTaskIcon icon,
             string fileName, int line, string description, bool force)
         {
             OutputString(text);
             var item = new TaskItemStandIn(dte, subCategory, description, fileName, line, priority);
+            lock (items) items.Add(item);
             if (priority == vsTaskPriority.vsTaskPriorityLow)
                 dte.TaskList.Add(item);
             else

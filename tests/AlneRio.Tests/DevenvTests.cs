@@ -80,14 +80,16 @@ namespace AlneRio.Tests
 		}
 
 		[Fact]
-		public void RunTests_AtAFailingAdHocMethod_PutsTheFailureInTheErrorList()
+		public void RunTests_AtAFailingAdHocMethod_PutsTheFailureInTheErrorList_OnceAfterTwoRuns()
 		{
-			var output = runTests("AdHocSample/Calculator.cs", "public void Fail()");
+			var output = Devenv(Path.Combine(samples, "Samples.sln"), "--caret", Caret("AdHocSample/Calculator.cs", "public void Fail()"),
+				"--command", "RunTests", "--wait", "--command", "RunTests");
 
 			Assert.Contains("0 passed, 1 failed, 0 skipped", output);
 			Assert.Contains("------ Status bar: 0 Passed, 1 Failed, 0 Skipped", output);
 			var line = Caret("AdHocSample/Calculator.cs", "public void Fail()").Split(':')[1];
-			Assert.Contains(Path.Combine(samples, "AdHocSample", "Calculator.cs") + "(" + line + "): Test 'M:AdHocSample.Calculator.Fail' failed: boom", output);
+			var failure = Path.Combine(samples, "AdHocSample", "Calculator.cs") + "(" + line + "): Test 'M:AdHocSample.Calculator.Fail' failed: boom";
+			Assert.Single(output.Split('\n'), l => l.TrimEnd() == failure);
 		}
 
 		[Fact]
