@@ -14,7 +14,8 @@ namespace VisualStudio
         /// <summary>
         /// Shows the page that the package registers under "Category\Page", sets each control
         /// named by its text (or by its name) to the value given (true or false for check boxes
-        /// and option buttons), presses OK and prints the page.
+        /// and option buttons), presses OK and prints the page. The page's window outlives the
+        /// dialog, as Visual Studio keeps it for the whole session.
         /// </summary>
         public static void Show(Package package, string categoryAndPage, List<string> settings)
         {
@@ -45,6 +46,7 @@ namespace VisualStudio
                     else if (control is RadioButton radioButton) Console.WriteLine((radioButton.Checked ? "(o) " : "( ) ") + control.Text);
                     else if (control is TextBox) Console.WriteLine(control.Name + ": " + control.Text + (control.Enabled ? "" : " (disabled)"));
                 }
+                form.Controls.Remove(window);
                 form.Close();
             };
             Application.Run(form);
