@@ -106,6 +106,11 @@ namespace AlneRio.Tests
 				using (var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Microsoft SDKs\Windows\v8.1A"))
 					key.SetValue("InstallationFolder", Path.Combine(vs.FullName, "SDK"));
 				var output = DevenvTests.Devenv(new[] { solution, "--caret", caret("public static int Add()"), "--command", "Coverage" }, vs14);
+				var aborted = DevenvTests.Devenv(new[] { solution, "--caret", caret("public static void Loop()"), "--command", "Coverage", "--sleep", "3000", "--command", "Abort" }, vs14);
+				// The runner process of the coverage run, known by its entry point's type on its command line.
+				var runner = System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("AlneRio.TestRunner.VSPerf.VSPerfTestRunner+OutOfProc"));
+				System.Threading.Thread.Sleep(1000);
+				var running = Directory.GetDirectories("/proc").Where(dir => { try { return File.ReadAllText(dir + "/cmdline").Contains(runner); } catch (IOException) { return false; } catch (System.UnauthorizedAccessException) { return false; } }).ToList();
 
 				Assert.StartsWith("devenv: the command is not available", performanceOn17);
 				Assert.StartsWith("devenv: the command is not available", noTools);
@@ -113,6 +118,8 @@ namespace AlneRio.Tests
 				Assert.Contains("VSInstr stand-in: " + Path.GetFullPath(Path.Combine(samples, "AdHocSample", "bin", "Debug", "net48", "AdHocSample.dll")) + " /COVERAGE", output);
 				Assert.Contains("1 passed, 0 failed, 0 skipped", output);
 				Assert.Matches(@"devenv: opened .*Samples@.*\.coverage: VSPerfCmd stand-in report: COVERAGE", output);
+				Assert.Contains("Test(s) Aborted", aborted);
+				Assert.Empty(running);
 			}
 			finally
 			{

@@ -112,8 +112,12 @@ namespace AlneRio.NetCore
 
         private static string toName(MemberInfo member)
         {
-            // The reported name is the declaring type plus the member, and for a type target it is
-            // its enclosing type, which is null for a top-level type.
+            // The reported name is the declaring type plus the member; a top-level type has no
+            // declaring type and is reported by its full name.
+            if (member.DeclaringType == null)
+            {
+                return ((Type)member).FullName;
+            }
             return member.DeclaringType.FullName + "." + member.Name;
         }
 

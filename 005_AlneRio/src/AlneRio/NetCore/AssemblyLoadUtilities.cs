@@ -42,7 +42,7 @@ namespace AlneRio.NetCore
         internal static Assembly ResolvingRuntimesWinLibNetStandard13(AssemblyLoadContext context, AssemblyName assemblyName)
         {
             var v = assemblyName.Version;
-            var versionString = $"{v.Major}.{v.Minor}.{v.Revision}";
+            var versionString = $"{v.Major}.{v.Minor}.{v.Build}";
             var assemblyPath = string.Format(@"{0}\{1}\runtimes\win\lib\netstandard1.3\{0}.dll", assemblyName.Name, versionString);
             var fullPath = Path.Combine(NuGetUtilities.PackagesDirectory, assemblyPath);
             if (!File.Exists(fullPath))

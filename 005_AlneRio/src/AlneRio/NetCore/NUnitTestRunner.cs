@@ -58,10 +58,10 @@ namespace AlneRio.NetCore
             allArgs.Add("--labels=Off");
             allArgs.AddRange(args);
             var argsArray = new object[] { allArgs.ToArray() };
-            // The runner's own exit status is ignored, so Success is returned whatever the tests
-            // did; results reach the IDE through the runner's output.
-            testRunnerAssembly.EntryPoint.Invoke(null, argsArray);
-            return TestRunState.Success;
+            // A nonzero exit status of the runner means failure; results reach the IDE through
+            // the runner's output.
+            var exitCode = testRunnerAssembly.EntryPoint.Invoke(null, argsArray);
+            return exitCode is int && (int)exitCode != 0 ? TestRunState.Failure : TestRunState.Success;
         }
 
         private static string toTestName(MemberInfo member)

@@ -146,9 +146,10 @@ namespace AlneRio.NetCore
 				writeComplex(baseType, ob);
 				IndentLevel--;
 			}
-			// Only instance members are listed; statics appear only when a Type itself is written.
-			writePropertiesTypeInfo( type, BindingFlags.Instance, ob );
-			writeFieldsTypeInfo( type, BindingFlags.Instance, ob );
+			// Only instance members that this level declares are listed; statics appear only when a
+			// Type itself is written.
+			writePropertiesTypeInfo( type, BindingFlags.Instance | BindingFlags.DeclaredOnly, ob );
+			writeFieldsTypeInfo( type, BindingFlags.Instance | BindingFlags.DeclaredOnly, ob );
 		}
 
 		private void writeType(Type type)
@@ -230,8 +231,8 @@ namespace AlneRio.NetCore
 			{
 				try
 				{
-					// Indexed properties cannot be read without arguments, so only their parameter
-					// array is printed.
+					// Indexed properties cannot be read without arguments, so only their parameters
+					// are printed.
 					if ( property.GetIndexParameters().Length == 0 )
 					{
 						var val = property.GetValue( ob, null );
@@ -239,7 +240,7 @@ namespace AlneRio.NetCore
 					}
 					else
 					{
-						writeLine( prefix + property.Name + ": " + property.GetIndexParameters() );
+						writeLine( prefix + property.Name + ": " + string.Join<ParameterInfo>( ", ", property.GetIndexParameters() ) );
 					}
 				}
 				catch (TargetInvocationException e)

@@ -72,11 +72,10 @@ namespace AlneRio.NetCore
 
 			object[] runArgs = new object[] { argList.ToArray() };
 
-			// Runs the runner's entry point in this process; its exit code is ignored.
-			testRunnerAssembly.EntryPoint.Invoke(null, runArgs);
+			// Runs the runner's entry point in this process; a nonzero exit code means failure.
+			var exitCode = testRunnerAssembly.EntryPoint.Invoke(null, runArgs);
 
-			// Success is returned whatever the runner's outcome was.
-			return TestRunState.Success;
+			return exitCode is int && (int)exitCode != 0 ? TestRunState.Failure : TestRunState.Success;
 		}
 	}
 }

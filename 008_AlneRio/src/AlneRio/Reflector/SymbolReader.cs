@@ -31,7 +31,9 @@ namespace AlneRio.Reflector
 		[InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
 		private interface ISymUnmanagedBinder
 		{
+			[PreserveSig]
 			int GetReaderForFile([MarshalAs(UnmanagedType.IUnknown)] object importer, string filename, string searchPath, out ISymUnmanagedReader reader);
+			[PreserveSig]
 			int GetReaderForStream([MarshalAs(UnmanagedType.IUnknown)] object importer, [MarshalAs(UnmanagedType.IUnknown)] object stream, out ISymUnmanagedReader reader);
 		}
 
@@ -417,6 +419,10 @@ namespace AlneRio.Reflector
 						binder = new CorSymBinder();
 						hresult = (uint) ((ISymUnmanagedBinder)binder).GetReaderForFile(importer, location, null, out reader);
 					}
+					else
+					{
+						throw;
+					}
 				}
 
 				// This code is reported as a stale PDB only when a .pdb actually sits next to the
@@ -518,12 +524,14 @@ namespace AlneRio.Reflector
 				sequencePoints[n] = sequencePoint;
 			}
 
+			Marshal.ReleaseComObject(method);
 			return sequencePoints;
 		}
 
 		/// <summary>
-		/// URLs longer than 256 chars are not grown into a larger buffer. The returned length
-		/// counts the terminating null, hence the minus one: a 12-char path reports 13.
+		/// URLs longer than 256 chars are read again into a buffer of the reported length. The
+		/// returned length counts the terminating null, hence the minus one: a 12-char path
+		/// reports 13.
 		/// </summary>
 		private static string GetURL(ISymUnmanagedDocument document)
 		{
@@ -533,6 +541,11 @@ namespace AlneRio.Reflector
 
 			uint length;
 			document.GetURL(resultSize, out length, url);
+			if (length > bufferSize)
+			{
+				url = new char[length];
+				document.GetURL(length, out length, url);
+			}
 
 			return new string(url, 0, (int)length - 1);
 		}

@@ -144,7 +144,8 @@ namespace AlneRio.TestRunner {
 				_environmentVariables = new StringDictionary();
 				string value = environmentVariables.Value;
 				foreach (string pair in value.Split(';')) {
-					string[] split = pair.Split('=');
+					// Only the first '=' splits the pair, so a value may contain '='.
+					string[] split = pair.Split(new char[] { '=' }, 2);
 					if (split.Length < 2) {
 						continue;
 					}

@@ -92,9 +92,16 @@ namespace AlneRio.TestRunner {
 				startInfo.EnvironmentVariables["ComPlus_Version"] = frameworkVersion;
 				
 				process = Process.Start(startInfo);
+				processInvoker.Dispose();
 
 				testRunner = testRunnerManager.WaitForTestRunner(TimeSpan.FromSeconds(30));
 				if (testRunner == null) {
+					// The process that never connected is ended, not left running.
+					try {
+						process.Kill();
+					} catch (InvalidOperationException) {
+					}
+					process.Dispose();
 					throw new NoTestRunnerException("Couldn't connect to test runner process");
 				}
 			}

@@ -13,7 +13,7 @@ namespace Reflector.Application.UserInterface
 	internal class DocumentationKey
 	{
 		private string kind;
-		private string resolutionScope;
+		private string resolutionScope = string.Empty;
 		private string type;
 		private string member;
 		private string parameters;

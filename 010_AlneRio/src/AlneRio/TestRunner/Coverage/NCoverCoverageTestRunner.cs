@@ -438,7 +438,11 @@ namespace AlneRio.TestRunner.Coverage
 					}
 				} catch (Exception ex) {
 					Trace.WriteLine(ex);
+					throw;
 				} finally {
+					if (testRunnerProcess != null) {
+						testRunnerProcess.Dispose();
+					}
 					testRunnerProcess = null;
 				}
 

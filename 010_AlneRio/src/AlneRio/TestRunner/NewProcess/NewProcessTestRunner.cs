@@ -107,13 +107,17 @@ namespace AlneRio.TestRunner.NewProcess {
                     testRunnerProcess.WaitForExit();                    
                 } catch (Exception ex) {
                     Trace.WriteLine(ex);
+                    throw;
                 } finally {
                     // Cleared even on failure so a later Abort does not act on an exited process.
+                    if (testRunnerProcess != null) {
+                        testRunnerProcess.Dispose();
+                    }
                     testRunnerProcess = null;
                 }
 
-                // Always reported as executed and successful, even when the process failed to
-                // start; real outcomes arrive through the listeners.
+                // Reported as executed and successful once the process has run; real outcomes
+                // arrive through the listeners.
                 TestRunResult result = new TestRunResult();
                 result.IsExecuted = true;
                 result.IsSuccess = true;

@@ -79,8 +79,8 @@ namespace AlneRio.TestRunner.Profilers {
 
             // The child process calls back to these listener URLs; the array order must match the
             // parameters of OutOfProc.Run.
-            string testListenerUrl = RemotingServicesUtilities.GetUrl(testListener);
-            string traceListenerUrl = RemotingServicesUtilities.GetUrl(traceListener);
+            string testListenerUrl = RemotingServicesUtilities.GetUrl((MarshalByRefObject)testListener);
+            string traceListenerUrl = RemotingServicesUtilities.GetUrl((MarshalByRefObject)traceListener);
 
             object[] args = new object[] {
                 testListenerUrl,
@@ -127,6 +127,7 @@ namespace AlneRio.TestRunner.Profilers {
                     runningProfiler.WaitForExit();
                 } catch (Exception ex) {
                     Trace.WriteLine(ex);
+                    throw;
                 }
                 finally {
                     // Cleared even on failure so a later Abort does not act on a finished
@@ -134,8 +135,8 @@ namespace AlneRio.TestRunner.Profilers {
                     runningProfiler = null;
                 }
 
-                // Always reported as executed and successful; test outcomes reach the IDE through
-                // the remoted listeners.
+                // Reported as executed and successful once the profiled process has run; test
+                // outcomes reach the IDE through the remoted listeners.
                 TestRunResult result = new TestRunResult();
                 result.IsExecuted = true;
                 result.IsSuccess = true;

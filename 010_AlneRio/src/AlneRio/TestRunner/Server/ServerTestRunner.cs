@@ -223,8 +223,10 @@ namespace AlneRio.TestRunner.Server {
         /// null.
         /// </summary>
         public void Abort() {
-            if (_testRunner != null) {
-                _testRunner.Abort();
+            // Read once: the attempt's finally block may clear the field on another thread.
+            ITestRunner testRunner = _testRunner;
+            if (testRunner != null) {
+                testRunner.Abort();
             }
         }
 

@@ -74,7 +74,9 @@ namespace AlneRio.TestRunner.Server
 		/// Shows the server's properties in a modal dialog owned by this control.
 		/// </summary>
 		private void TestRunnerNotifyIcon_DoubleClick(object sender, System.EventArgs e) {
-		    new TestRunnerServerFrom(_server).ShowDialog(this);
+		    using (TestRunnerServerFrom form = new TestRunnerServerFrom(_server)) {
+		        form.ShowDialog(this);
+		    }
 		}
 	}
 }

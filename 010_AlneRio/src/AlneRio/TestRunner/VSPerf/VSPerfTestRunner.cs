@@ -364,7 +364,10 @@ namespace AlneRio.TestRunner.VSPerf {
 				// the environment.
 				SetEnvironmentVariables(dte.Version, startInfo.EnvironmentVariables);
 
-				Utilities.RunProcess(startInfo);
+				// The started process is kept in testRunnerProcess while it runs, so Abort can kill it.
+				Utilities.RunProcess(startInfo, out testRunnerProcess);
+				testRunnerProcess.Dispose();
+				testRunnerProcess = null;
 				
 				// The outcome is always reported as executed and successful; results themselves
 				// arrive through the remoted test listener.
@@ -572,7 +575,7 @@ namespace AlneRio.TestRunner.VSPerf {
 			void InstrumentFile(IWarningListener warningListener, string assemblyFile, string toolsDir, string[] args);
 			bool IsAdministrator();
 			string GetFrameworkVersion(Project project, string runtimeVersion, IWarningListener warningListener);
-			int RunProcess(ProcessStartInfo startInfo);
+			int RunProcess(ProcessStartInfo startInfo, out Process process);
 		}
 
 		public class DefaultUtilities : IUtilities {
@@ -795,6 +798,7 @@ namespace AlneRio.TestRunner.VSPerf {
 
 				process.WaitForExit();
 				int exitCode = process.ExitCode;
+				process.Dispose();
 
 				// Failures are only reported when a listener is given; callers passing null ignore
 				// the exit code.
@@ -827,8 +831,8 @@ namespace AlneRio.TestRunner.VSPerf {
 				return argsString;
 			}
 
-			public int RunProcess(ProcessStartInfo startInfo) {
-				Process process = Process.Start(startInfo);
+			public int RunProcess(ProcessStartInfo startInfo, out Process process) {
+				process = Process.Start(startInfo);
 				process.WaitForExit();
 
 				return process.ExitCode;
