@@ -274,10 +274,13 @@ namespace AlneRio.Tests
 		{
 			var found = devenv("--input", "M:AdHocSample.Calculator.Fail", "--command", "GoToCref");
 			var missing = devenv("--input", "M:AdHocSample.Calculator.Nope", "--command", "GoToCref");
+			var nested = devenv("--input", "T:AdHocSample.Point.Origin", "--command", "GoToCref");
 
 			var line = caret("public void Fail()").Split(':')[1];
 			Assert.Contains("------ Active document: " + Path.GetFullPath(Path.Combine(samples, "AdHocSample", "Calculator.cs")) + ":" + line + ":15", found);
 			Assert.Contains("Couldn't find cref 'M:AdHocSample.Calculator.Nope' in 'Samples' solution.", missing);
+			// A type nested in a struct.
+			Assert.Contains("------ Active document: " + Path.GetFullPath(Path.Combine(samples, "AdHocSample", "Samples.cs")) + ":" + DevenvTests.Caret("AdHocSample/Samples.cs", "class Origin").Split(':')[1] + ":16", nested);
 		}
 
 		[Fact]

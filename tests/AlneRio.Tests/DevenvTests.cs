@@ -69,10 +69,13 @@ namespace AlneRio.Tests
 		static string runTests(string file, string text) =>
 			Devenv(Path.Combine(samples, "Samples.sln"), "--caret", Caret(file, text), "--command", "RunTests");
 
-		[Fact]
-		public void RunTests_AtAPassingAdHocMethod()
+		[Theory]
+		[InlineData("AdHocSample/Calculator.cs", "public static int Add()")]
+		// A parameter whose type name ends in "out" is no out parameter.
+		[InlineData("AdHocSample/Samples.cs", "public static int Area(Layout layout)")]
+		public void RunTests_AtAPassingAdHocMethod(string file, string text)
 		{
-			var output = runTests("AdHocSample/Calculator.cs", "public static int Add()");
+			var output = runTests(file, text);
 
 			Assert.Contains("------ Test started: Assembly: AdHocSample.dll ------", output);
 			Assert.Contains("1 passed, 0 failed, 0 skipped", output);

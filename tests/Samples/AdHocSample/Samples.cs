@@ -15,6 +15,18 @@ namespace AdHocSample
 		public void Run() { }
 	}
 
+	public class Layout { }
+
+	public class Shapes
+	{
+		public static int Area(Layout layout) { return 6; }
+	}
+
+	public struct Point
+	{
+		public class Origin { }
+	}
+
 	public class Known
 	{
 		[System.ComponentModel.Description("known")]

@@ -35,7 +35,10 @@ namespace AlneRio.Services.Build {
 
 			serviceProvider.QueryService(ref iidService, ref iidUnknown, out ppvObject);
 
-			return Marshal.GetObjectForIUnknown(ppvObject);
+			// The wrapper holds its own reference, so the one that QueryService returned is released.
+			object service = Marshal.GetObjectForIUnknown(ppvObject);
+			Marshal.Release(ppvObject);
+			return service;
 		}
 
 

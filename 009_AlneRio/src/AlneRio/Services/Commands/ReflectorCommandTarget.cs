@@ -202,9 +202,11 @@ namespace AlneRio.Services.Commands {
 		static Reference findReferenceInContainingProject(ProjectItem projectItem) {
 			string fileName = projectItem.Name;
 			Project project = projectItem.ContainingProject;
-			// Assumes the containing project exposes a VSProject. Other project kinds make this
-			// cast throw.
-			VSProject vsProject = (VSProject)project.Object;
+			// Only a project that exposes a VSProject has references to look in.
+			VSProject vsProject = project.Object as VSProject;
+			if (vsProject == null) {
+				return null;
+			}
 			foreach (Reference reference in vsProject.References) {
 				if (reference.Name == fileName) {
 					return reference;
@@ -226,16 +228,19 @@ namespace AlneRio.Services.Commands {
 
 			IDataObject dataObject = utilities.Clipboard_GetDataObject();
 			string text = (string)dataObject.GetData(typeof(string));
-			StringReader lines = new StringReader(text);
+			// With nothing selected the clipboard holds no text, and no module is found.
+			StringReader lines = new StringReader(text ?? "");
 			while (true) {
 				string line = lines.ReadLine();
 				if (line == null) {
 					break;
 				}
 				string[] fields = line.Split(new char[] { '\t' });
-				// Field 2 is the File Name column in the layout above, not the Path column. A line
-				// with fewer than three tab-separated fields throws here.
-				string path = fields[2];
+				// Field 6 is the Path column in the layout above; a line without it is skipped.
+				if (fields.Length < 7) {
+					continue;
+				}
+				string path = fields[6];
 				paths.Add(path);
 			}
 			return paths.ToArray();

@@ -67,12 +67,14 @@ namespace AlneRio.Services.Reflector
 			finally
 			{
 				// Unloading happens even when the lookup throws, which releases every assembly
-				// loaded through LoadFrom.
+				// loaded through LoadFrom; the reference that GetIUnknownForObject added is released.
 				AppDomain.Unload(appDomain);
+				Marshal.Release(stackFrameUnknown);
 			}
 		}
 
-		private bool getAssemblyFileAndCref(IntPtr stackFramePrt, out string assemblyFile, out string cref)
+		// Public, as remoting calls only public methods through the proxy from the other domain.
+		public bool getAssemblyFileAndCref(IntPtr stackFramePrt, out string assemblyFile, out string cref)
 		{
 			// The pointer is rewrapped in this domain, and the wrapper is released in the finally
 			// block.
@@ -621,9 +623,10 @@ namespace AlneRio.Services.Reflector
 				}
 				Type infoType = parameterInfos[i].ParameterType;
 				string stackType = argTypes[i];
-				if (isGenericParameter(infoType))
+				if (isGenericParameter(infoType) || infoType.FullName == null)
 				{
-					// Generic parameters are not compared.
+					// Generic parameters, and types built on them (which have no full name), are
+					// not compared.
 				}
 				else
 				{

@@ -258,9 +258,7 @@ namespace AlneRio.Services.TestRunner {
                     }
                     else {
                         string projectName = project != null ? project.Name : "Unknown";
-                        if (project != null) {
-                            outputWindowService.WriteLine("Can't find assembly for project '" + projectName + "'.");
-                        }
+                        outputWindowService.WriteLine("Can't find assembly for project '" + projectName + "'.");
                     }
                     continue;
                 }

@@ -185,7 +185,8 @@ namespace TortaTec.Xml.Documentation
 			ICollection codeInterfaces = visitor.CodeInterfaces;
 			foreach (CodeInterface codeIface in codeInterfaces)
 			{
-				if (interfaceName != codeIface.Name)
+				// The interface may be written by its short or by its full name.
+				if (interfaceName != codeIface.Name && interfaceName != codeIface.FullName)
 					continue;
 
 				if (codeIface.Language == "{B5E9BD32-6D3E-4B5D-925E-8A43B79820B4}")
@@ -895,7 +896,7 @@ namespace TortaTec.Xml.Documentation
 					break;
 
 				case "{B5E9BD34-6D3E-4B5D-925E-8A43B79820B4}":
-					if (Regex.Match(paramString, @"\s*(ref|out)\s+").Success)
+					if (Regex.Match(paramString, @"\b(ref|out)\s+").Success)
 						return true;
 					break;
 				default:
@@ -923,7 +924,7 @@ namespace TortaTec.Xml.Documentation
 			}
 			if (codeParameter.Language == "{B5E9BD34-6D3E-4B5D-925E-8A43B79820B4}")
 			{
-				if (Regex.Match(paramString, @"\s*(ref|out)\s+").Success)
+				if (Regex.Match(paramString, @"\b(ref|out)\s+").Success)
 					return true;
 
 				return false;
@@ -1211,10 +1212,18 @@ namespace TortaTec.Xml.Documentation
 					{
 						candidateCodeElements = codeClass.Members;
 					}
+					else if (codeElement is CodeStruct)
+					{
+						candidateCodeElements = ((CodeStruct)codeElement).Members;
+					}
+					else if (codeElement is CodeInterface)
+					{
+						candidateCodeElements = ((CodeInterface)codeElement).Members;
+					}
 					else
 					{
-						// Any element other than a namespace or class ends the walk. A further
-						// segment after it has no candidates to search.
+						// Any other element ends the walk. A further segment after it has no
+						// candidates to search.
 						candidateCodeElements = null;
 					}
 				}
@@ -1352,9 +1361,9 @@ namespace TortaTec.Xml.Documentation
 
 				string newParam = "";
 
-				// Each identifier run, dots included, is looked up whole. "T" inside "List<T>"
-				// becomes "``0", while "System.T" is left as is.
-				MatchCollection sections = Regex.Matches(param, "([A-Za-z_.]*)([^A-Za-z_.]*)");
+				// Each identifier run, dots and digits included, is looked up whole. "T" inside
+				// "List<T>" becomes "``0", while "System.T" is left as is.
+				MatchCollection sections = Regex.Matches(param, "([A-Za-z0-9_.]*)([^A-Za-z0-9_.]*)");
 				foreach (Match section in sections)
 				{
 					string key = section.Groups[1].Value;

@@ -11,9 +11,8 @@ namespace TortaTec.Xml.Documentation {
 		/// </summary>
 		public static string GetNameForMember(EnvDTE.ProjectItem projectItem, EnvDTE.TextPoint textPoint) {
 
-			// This compares the Kind string exactly, so a GUID with different letter case or
-			// braces returns null here.
-			if (projectItem.Kind != EnvDTE.Constants.vsProjectItemKindPhysicalFile)
+			// The Kind is compared as a GUID, so its letter case and braces don't matter.
+			if (!IsPhysicalFile(projectItem))
 				return null;
 
 			string filename = projectItem.FileNames[0];
