@@ -31,10 +31,10 @@ namespace AlneRio.AdHoc
 				return original;
 			}
 
-			// A void GetResult means a non-generic Task: there is no value to return, so the task
-			// object itself is returned without being awaited here.
+			// A void GetResult means a non-generic Task: it is awaited below, and as there is no
+			// value to return, the task object itself is returned.
 			var getResultMethod = getAwaiterMethod.ReturnType.GetMethod("GetResult", new Type[0]);
-			if (getResultMethod == null || getResultMethod.ReturnType == typeof(void))
+			if (getResultMethod == null)
 			{
 				// Not a task.
 				return original;
@@ -54,7 +54,8 @@ namespace AlneRio.AdHoc
 
 			// GetResult blocks until the task finishes and rethrows its fault, so an async test's
 			// failure surfaces as a TargetInvocationException in the caller.
-			return getResultMethod.Invoke(awaiter, null);
+			object result = getResultMethod.Invoke(awaiter, null);
+			return getResultMethod.ReturnType == typeof(void) ? original : result;
 		}
 
 		/// <summary>

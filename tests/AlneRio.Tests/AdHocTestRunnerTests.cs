@@ -65,10 +65,12 @@ namespace AlneRio.Tests
 			Assert.Equal(TestState.Passed, Assert.Single(listener.Results).State);
 		}
 
-		[Fact]
-		public void AsyncTaskMethod_FailsAfterAwait()
+		[Theory]
+		[InlineData("M:AdHocSample.Calculator.FailLater")]
+		[InlineData("M:AdHocSample.Calculator.FailLaterInAPlainTask")]
+		public void AsyncTaskMethod_FailsAfterAwait(string cref)
 		{
-			var (state, listener) = run("M:AdHocSample.Calculator.FailLater");
+			var (state, listener) = run(cref);
 
 			Assert.Equal(TestRunState.Failure, state);
 			Assert.Equal("late boom", Assert.Single(listener.Results).Message);

@@ -26,8 +26,8 @@ namespace AlneRio.AdHoc.TestRunner
 				// through to the base defaults.
 				Type dteInterface = Type.GetType("EnvDTE._DTE, EnvDTE, Version=8.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a", false);
 				// Any parameter type the DTE interface can be assigned to gets the host's DTE
-				// object, including object itself.
-				if (dteInterface != null && dteInterface.IsAssignableFrom(type))
+				// object, including object itself, and so do the interfaces derived from it.
+				if (dteInterface != null && (type.IsAssignableFrom(dteInterface) || dteInterface.IsAssignableFrom(type)))
 				{
 					return dte;
 				}

@@ -48,8 +48,8 @@ namespace AlneRio.AdHoc.TestRunner
 				KnownFramework knownFramework = 
 					KnownFrameworkUtilities.FindKnownFramework(member);
 				if (knownFramework != null) {
-					// Throws if the registry entry has no Warning value.
-					foreach(string warning in knownFramework.Warning) {
+					// A registry entry without a Warning value has no warnings to show.
+					foreach(string warning in knownFramework.Warning ?? new string[0]) {
 						testListener.WriteLine(warning, Category.Error);
 					}	
 					// Members of known frameworks are not run ad hoc; only the warning is shown.
@@ -66,8 +66,10 @@ namespace AlneRio.AdHoc.TestRunner
 		
 		public void Abort()
 		{
-			if (_thread != null) {
-				_thread.Abort();
+			// Read once: the run's finally block may clear the field on another thread.
+			Thread thread = _thread;
+			if (thread != null) {
+				thread.Abort();
 			}
 		}
 

@@ -17,14 +17,17 @@ namespace AlneRio.AdHoc
             if (getAwaiter == null || getAwaiter.ReturnType == typeof(void)) // not an awaiter
                 return original;
             var getResult = getAwaiter.ReturnType.GetMethod("GetResult", new Type[0]);
-            if (getResult == null || getResult.ReturnType == typeof(void)) // not an awaiter
+            if (getResult == null) // not an awaiter
                 return original;
 
             var awaiter = getAwaiter.Invoke(original, null);
             if (awaiter == null)
                 return original;
 
-            return getResult.Invoke(awaiter, null);
+            // A void GetResult, as a non-generic Task's, still waits and rethrows; the task
+            // itself is returned.
+            var result = getResult.Invoke(awaiter, null);
+            return getResult.ReturnType == typeof(void) ? original : result;
         }
 
         /// <summary>

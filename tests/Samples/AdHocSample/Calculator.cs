@@ -32,5 +32,10 @@ namespace AdHocSample
 			await Task.Delay(10);
 			throw new InvalidOperationException("late boom");
 		}
+
+		public Task FailLaterInAPlainTask()
+		{
+			return Task.Factory.StartNew(() => { System.Threading.Thread.Sleep(10); throw new InvalidOperationException("late boom"); });
+		}
 	}
 }

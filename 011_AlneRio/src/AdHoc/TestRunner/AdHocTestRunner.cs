@@ -60,10 +60,12 @@ namespace AlneRio.AdHoc.TestRunner
 
         public void Abort()
         {
-            if (_thread != null)
+            // Read once: the run's finally block may clear the field on another thread.
+            var thread = _thread;
+            if (thread != null)
             {
                 // Thread.Abort raises ThreadAbortException inside the running member.
-                _thread.Abort();
+                thread.Abort();
             }
         }
 

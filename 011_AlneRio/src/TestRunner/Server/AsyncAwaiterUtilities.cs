@@ -18,10 +18,10 @@ namespace AlneRio.TestRunner.Server
             var getAwaiter = original.GetType().GetMethod("GetAwaiter", new Type[0]);
             if (getAwaiter == null || getAwaiter.ReturnType == typeof(void)) // not an awaiter
                 return null;
-            // A GetResult that returns void is rejected as well, so a non-generic Task is not
-            // wrapped here and never yields a value.
+            // A GetResult that returns void, as a non-generic Task's does, is awaited too and
+            // yields null.
             var getResult = getAwaiter.ReturnType.GetMethod("GetResult", new Type[0]);
-            if (getResult == null || getResult.ReturnType == typeof(void)) // not an awaiter
+            if (getResult == null) // not an awaiter
                 return null;
 
             var awaiter = getAwaiter.Invoke(original, null);

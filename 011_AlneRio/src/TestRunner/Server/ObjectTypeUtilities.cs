@@ -18,9 +18,9 @@ namespace AlneRio.TestRunner.Server
         }
 
         /// <summary>
-        /// The class constraint means a value type argument makes MakeGenericType throw.
+        /// Without a constraint, value types are tested too.
         /// </summary>
-        private class ObjectIsType<T> : IObjectIsType where T : class
+        private class ObjectIsType<T> : IObjectIsType
         {
             public bool IsType(object ob)
             {
