@@ -105,5 +105,18 @@ namespace AlneRio.Tests
 			Assert.Contains("1 passed, 0 failed, 0 skipped", output);
 			Assert.Contains("(Custom).", output);
 		}
+
+		[Fact]
+		public void Package_WithoutTheAddInBesideIt_SaysSo_AndSupportsNoCommand()
+		{
+			var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "PackageAlone"));
+			foreach (var file in new[] { "AlneRio.VSPackage.dll", "AlneRio.VSPackage.vsct" })
+				File.Copy(Path.Combine(root, "install", file), Path.Combine(folder.FullName, file), true);
+
+			var output = Devenv(Path.Combine(samples, "Samples.sln"), "--package", Path.Combine(folder.FullName, "AlneRio.VSPackage.dll"), "--command", "RunTests");
+
+			Assert.Contains("devenv: the command is not available (status 0)", output);
+			Assert.Contains("------ Status bar: Couldn't find 'InstallDir' for AlneRio.Net", output);
+		}
 	}
 }

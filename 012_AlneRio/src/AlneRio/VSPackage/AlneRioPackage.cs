@@ -98,6 +98,11 @@ namespace AlneRio.VSPackage
         /// </summary>
         int IOleCommandTarget.Exec(ref Guid pguidCmdGroup, uint nCmdID, uint nCmdexecopt, IntPtr pvaIn, IntPtr pvaOut)
         {
+            // Without a connected add-in no command is supported.
+            if (this.addInObject == null)
+            {
+                return (int)Microsoft.VisualStudio.OLE.Interop.Constants.OLECMDERR_E_NOTSUPPORTED;
+            }
             Command command = this.findCommand(pguidCmdGroup, nCmdID);
             // The command's input, such as the cref of GoToCref, goes on to the add-in.
             object input = pvaIn == IntPtr.Zero ? null : Marshal.GetObjectForNativeVariant(pvaIn);
@@ -107,6 +112,10 @@ namespace AlneRio.VSPackage
 
         int IOleCommandTarget.QueryStatus(ref Guid pguidCmdGroup, uint cCmds, OLECMD[] prgCmds, IntPtr pCmdText)
         {
+            if (this.addInObject == null)
+            {
+                return (int)Microsoft.VisualStudio.OLE.Interop.Constants.OLECMDERR_E_NOTSUPPORTED;
+            }
             // cCmds gives how many entries of prgCmds to fill. Each entry's flags are replaced by
             // the status the add-in returns.
             for (int i = 0; i < cCmds; i++)
