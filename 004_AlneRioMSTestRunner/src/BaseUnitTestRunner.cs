@@ -217,8 +217,8 @@ namespace AlneRio.MSTestRunner {
             }
 
             object getValue(string key) {
-                object value = dictionary[key];
-                if (value != null) {
+                object value;
+                if (dictionary.TryGetValue(key, out value) && value != null) {
                     return value;
                 }
                 // Frame 1 is the public Get method that called here, so the trace names which

@@ -310,9 +310,9 @@ namespace AlneRio.MSTestRunner {
 		}
 
 		private Assembly CurrentDomain_AssemblyResolve(object sender, ResolveEventArgs args){
-			// args.Name is a full assembly display name, so this probe only hits files literally
-			// named that way; a miss returns null and lets normal resolution fail.
-			string assemblyFile = Path.Combine(publicAssembliesDir, args.Name + ".dll");
+			// args.Name is a full assembly display name; its simple name is the file name. A miss
+			// returns null and lets normal resolution fail.
+			string assemblyFile = Path.Combine(publicAssembliesDir, new AssemblyName(args.Name).Name + ".dll");
 			if (File.Exists(assemblyFile)) {
 				return System.Reflection.Assembly.LoadFrom(assemblyFile);
 			} else {
