@@ -41,7 +41,7 @@ namespace AlneRio.AdHoc
 
 		public static KnownFramework[] GetKnownFrameworks(string knownFrameworksKey)
 		{
-			ArrayList al = new ArrayList();					
+			ArrayList knownFrameworks = new ArrayList();					
 
 			// A missing key yields an empty array rather than null, so callers can always
 			// enumerate the result.
@@ -51,12 +51,12 @@ namespace AlneRio.AdHoc
 					foreach(string subkeyName in subkeyNames) {				
 						using(RegistryKey subkey = key.OpenSubKey(subkeyName)) {
 							KnownFramework knownFramework = KnownFramework.Load(subkey);							
-							al.Add(knownFramework);
+							knownFrameworks.Add(knownFramework);
 						}
 					}
 				}
 			
-			return (KnownFramework[]) al.ToArray(typeof(KnownFramework));						
+			return (KnownFramework[]) knownFrameworks.ToArray(typeof(KnownFramework));						
 		}
 						
 		private static RegistryKey openSoftwareSubkey(string subkeyName)

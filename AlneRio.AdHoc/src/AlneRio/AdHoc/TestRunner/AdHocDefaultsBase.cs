@@ -19,8 +19,7 @@ namespace AlneRio.AdHoc.TestRunner
 
 			if (member is MethodInfo)
 			{
-				method = (MethodInfo)member;
-				return method;
+				return (MethodInfo)member;
 			}
 			else if (member is PropertyInfo)
 			{

@@ -49,8 +49,7 @@ namespace AlneRio.AdHoc.TestRunner
 			}
 
 			// Passing true allows a non-public parameterless constructor on the runner type.
-			var testRunner = (ITestRunner)Activator.CreateInstance(testRunnerType, true);
-			return testRunner;
+			return (ITestRunner)Activator.CreateInstance(testRunnerType, true);
 		}
 
 		private static Type findTestRunnerType(Assembly assembly)
