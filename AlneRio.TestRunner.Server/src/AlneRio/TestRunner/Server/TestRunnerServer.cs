@@ -39,10 +39,9 @@ namespace AlneRio.TestRunner.Server {
             // below.
             ITestRunnerManager testRunnerManager = (ITestRunnerManager)Activator.GetObject(typeof(ITestRunnerManager), managerUrl);
 
-            ISponsor sponsor = null;
             // The manager object at the same URL also serves as the sponsor that keeps the
             // runner's lease alive.
-            sponsor = (ISponsor)Activator.GetObject(typeof(ISponsor), managerUrl);
+            ISponsor sponsor = (ISponsor)Activator.GetObject(typeof(ISponsor), managerUrl);
 
             ServerTestRunner runner = new ServerTestRunner(testRunnerConfigPath, sponsor);
             TestRunnerControl control = new TestRunnerControl(this);

@@ -74,7 +74,7 @@ namespace AlneRio.TestRunner.Server
 		/// Shows the server's properties in a modal dialog owned by this control.
 		/// </summary>
 		private void TestRunnerNotifyIcon_DoubleClick(object sender, System.EventArgs e) {
-		    using (TestRunnerServerFrom form = new TestRunnerServerFrom(_server)) {
+		    using (TestRunnerServerForm form = new TestRunnerServerForm(_server)) {
 		        form.ShowDialog(this);
 		    }
 		}

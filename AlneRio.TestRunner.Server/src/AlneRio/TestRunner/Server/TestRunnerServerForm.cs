@@ -9,12 +9,12 @@ namespace AlneRio.TestRunner.Server
 	/// Modal dialog that shows the server's public properties (process ID, manager URL, process) in
 	/// a property grid.
 	/// </summary>
-	public class TestRunnerServerFrom : Form {
+	public class TestRunnerServerForm : Form {
 	    private PropertyGrid AboutPropertyGrid;
 
 	    private Container components = null;
 
-	    public TestRunnerServerFrom(TestRunnerServer server) {
+	    public TestRunnerServerForm(TestRunnerServer server) {
 	        InitializeComponent();
 	        AboutPropertyGrid.SelectedObject = server;
 	    }
@@ -48,13 +48,13 @@ namespace AlneRio.TestRunner.Server
 			AboutPropertyGrid.ViewBackColor = System.Drawing.SystemColors.Window;
 			AboutPropertyGrid.ViewForeColor = System.Drawing.SystemColors.WindowText;
 			// 
-			// TestRunnerServerFrom
+			// TestRunnerServerForm
 			// 
 			AutoScaleBaseSize = new System.Drawing.Size(5, 13);
 			ClientSize = new System.Drawing.Size(456, 206);
 			this.Controls.AddRange(new System.Windows.Forms.Control[] {
 																	  this.AboutPropertyGrid});
-			this.Name = "TestRunnerServerFrom";
+			this.Name = "TestRunnerServerForm";
 			this.Text = "Test Runner Process Info";
 			this.ResumeLayout(false);				
 		}
