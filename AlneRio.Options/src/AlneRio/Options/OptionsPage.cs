@@ -24,17 +24,14 @@ namespace AlneRio.Options {
         }
 
         public void OnAfterCreated(DTE dte) {
-            var any32Bit = true;
-
             properties = new OptionPageProperties(OptionPageProperties.OptionsRegistryRoot);
             NewProcCheckBox.Checked = properties.CacheProcess;
             ActivateOutputWindowCheckBox.Checked = properties.ActivateOutputWindow;
             HideOutputCheckBox.Checked = properties.HideOutput;
             CategoriesTextBox.Text = properties.Categories;
-            var anyCPU32Bit = properties.AnyCPU32Bit;
             // 32-bit is selected only when the stored flag is true. A missing or non-integer value
             // reads as true, so 32-bit is the default.
-            if (anyCPU32Bit && anyCPU32Bit == any32Bit) {
+            if (properties.AnyCPU32Bit) {
                 default32BitRadioButton.Checked = true;
             }
             else {
