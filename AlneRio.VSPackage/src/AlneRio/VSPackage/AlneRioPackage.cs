@@ -8,7 +8,6 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using EnvDTE;
-using EnvDT = EnvDTE80;
 using Microsoft.VisualStudio.OLE.Interop;
 using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Shell.Interop;
@@ -59,8 +58,7 @@ namespace AlneRio.VSPackage
                 await this.JoinableTaskFactory.SwitchToMainThreadAsync();
 
                 // It is only later we can get the MPF services.
-                var d = await GetServiceAsync(typeof(SDTE));
-                this.dte = (DTE)d;
+                this.dte = (DTE)await GetServiceAsync(typeof(SDTE));
 
                 using (new TraceTimer())
                 {
@@ -131,9 +129,7 @@ namespace AlneRio.VSPackage
             // DTE keys command groups by GUID in upper case and wrapped in braces, for example
             // "{BCA1B950-...}".
             string guid = "{" + pguidCmdGroup.ToString().ToUpper() + "}";
-            object id = (int)nCmdID;
-            Command command = this.dte.Commands.Item(guid, (int)id);
-            return command;
+            return this.dte.Commands.Item(guid, (int)nCmdID);
         }
 
         /// <summary>
