@@ -13,7 +13,7 @@ using AlneRio.TestRunner.Server;
 namespace AlneRio.TestRunner {
 	public class ProcessManagerService : Component {
 		ArrayList processManagers = new ArrayList();
-		static int __count;
+		static int processManagerCount;
 
 		public ProcessManager GetProcessManager(bool is32bit, string frameworkVersion, string testRunnerConfigPath, StringDictionary environmentVariables) {
 			ProcessManager processManager = findProcessManager(is32bit, frameworkVersion, testRunnerConfigPath, environmentVariables);
@@ -35,9 +35,9 @@ namespace AlneRio.TestRunner {
 		}
 
 		private ProcessManager addProcessManager(bool is32bit, string frameworkVersion, string testRunnerConfigPath, StringDictionary environmentVariables) {
-			__count++;
+			processManagerCount++;
 
-			ProcessManager processManager = new ProcessManager("TestRunner_" + __count, is32bit, frameworkVersion, testRunnerConfigPath, environmentVariables);
+			ProcessManager processManager = new ProcessManager("TestRunner_" + processManagerCount, is32bit, frameworkVersion, testRunnerConfigPath, environmentVariables);
 			processManagers.Add(processManager);
 			return processManager;
 		}
