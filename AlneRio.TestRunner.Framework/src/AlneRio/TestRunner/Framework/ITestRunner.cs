@@ -42,7 +42,7 @@ namespace AlneRio.TestRunner.Framework {
     /// </summary>
     public interface ITestRunnerListener {
         void RunStarted(object sender, System.EventArgs e);
-        void RunFinnished(object sender, System.EventArgs e);
+        void RunFinished(object sender, System.EventArgs e);
     }
 
     /// <summary>

@@ -462,7 +462,7 @@ namespace AlneRio.TestRunner.VSPerf {
 		/// the output file is complete. The report only opens when at least one assembly was
 		/// actually run with coverage in this test run.
 		/// </summary>
-		public void RunFinnished(object sender, EventArgs e) {
+		public void RunFinished(object sender, EventArgs e) {
 			Utilities.ExecuteOutOfProc(null, getVSPerfCmd(), new string[] { "/SHUTDOWN" }, false);
 
 			if (coveredFiles > 0) {

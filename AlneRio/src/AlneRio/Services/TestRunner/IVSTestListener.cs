@@ -15,10 +15,10 @@ namespace AlneRio.Services.TestRunner
 	public interface IVSTestListener
 	{
 		void RunStarted(object sender, EventArgs e);
-		void RunFinnished(object sender, EventArgs e);
-		void TestFinnished(object sender, TestEventArgs e);
+		void RunFinished(object sender, EventArgs e);
+		void TestFinished(object sender, TestEventArgs e);
 		void SuiteStarted(object sender, SuiteEventArgs e);
-		void SuiteFinnished(object sender, EventArgs e);
+		void SuiteFinished(object sender, EventArgs e);
 		void Aborted(object sender, EventArgs e);
 		void Exception(object sender, UnhandledExceptionEventArgs e);
 		void OutputString(object sender, OutputStringEventArgs e);

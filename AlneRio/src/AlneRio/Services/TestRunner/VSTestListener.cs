@@ -10,7 +10,7 @@ namespace AlneRio.Services.TestRunner {
     /// <summary>
     /// Receives run, suite and test events from VSTestRunner and reflects them in the status bar,
     /// output window, task list and error list. Per-suite counts are reset by SuiteStarted; per-run
-    /// totals are reset by RunStarted and summed from the suite counts in SuiteFinnished.
+    /// totals are reset by RunStarted and summed from the suite counts in SuiteFinished.
     /// </summary>
     public class VSTestListener : Component, IVSTestListener {
         public const int MAX_LINE_LENGTH = 120;
@@ -119,7 +119,7 @@ namespace AlneRio.Services.TestRunner {
         /// Writes the aggregate summary, leaves the error list at the last error, and puts the
         /// final counts in the status bar.
         /// </summary>
-        public void RunFinnished(object sender, EventArgs e) {
+        public void RunFinished(object sender, EventArgs e) {
             try {
                 if (runSuiteCount > 1) {
                     DateTime now = DateTime.Now;
@@ -185,7 +185,7 @@ namespace AlneRio.Services.TestRunner {
         /// Suites with no finished test still add their (zero) counts but don't count toward
         /// runSuiteCount.
         /// </summary>
-        public void SuiteFinnished(object sender, EventArgs e) {
+        public void SuiteFinished(object sender, EventArgs e) {
             try {
                 if (totalCount > 0) {
                     runSuiteCount++;
@@ -205,7 +205,7 @@ namespace AlneRio.Services.TestRunner {
         /// totalCount can exceed the reported total, and the total can be zero, so the progress is
         /// clamped. Example: 7 finished of a reported 5 shows 5/5; a total of 0 becomes 1.
         /// </summary>
-        public void TestFinnished(object sender, TestEventArgs e) {
+        public void TestFinished(object sender, TestEventArgs e) {
             try {
                 totalCount++;
                 totalTests = e.TotalTests;

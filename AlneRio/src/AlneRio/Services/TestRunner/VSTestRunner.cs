@@ -26,14 +26,14 @@ namespace AlneRio.Services.TestRunner {
         private readonly IFileFacade fileFacade;
 
         internal event EventHandler<SuiteEventArgs> SuiteStarted;
-        internal event EventHandler SuiteFinnished;
+        internal event EventHandler SuiteFinished;
 
         internal event EventHandler RunStarted;
-        internal event EventHandler RunFinnished;
+        internal event EventHandler RunFinished;
 
         internal event EventHandler Aborted;
         internal event UnhandledExceptionEventHandler Exception;
-        internal event TestEventHandler TestFinnished;
+        internal event TestEventHandler TestFinished;
         internal event OutputStringEventHandler OutputString;
 
         private DTE dte;
@@ -211,7 +211,7 @@ namespace AlneRio.Services.TestRunner {
 
             Run(runner, testTargets, assemblyPaths);
 
-            OnRunFinnished();
+            OnRunFinished();
         }
 
         #region Run
@@ -444,14 +444,14 @@ namespace AlneRio.Services.TestRunner {
             }
         }
 
-        protected void OnRunFinnished() {
+        protected void OnRunFinished() {
             ITestRunnerListener testRunnerListener = runner as ITestRunnerListener;
             if (testRunnerListener != null) {
-                testRunnerListener.RunFinnished(this, EventArgs.Empty);
+                testRunnerListener.RunFinished(this, EventArgs.Empty);
             }
 
-            if (RunFinnished != null) {
-                RunFinnished(this, EventArgs.Empty);
+            if (RunFinished != null) {
+                RunFinished(this, EventArgs.Empty);
             }
         }
 
@@ -461,9 +461,9 @@ namespace AlneRio.Services.TestRunner {
             }
         }
 
-        protected void OnSuiteFinnished() {
-            if (SuiteFinnished != null) {
-                SuiteFinnished(this, EventArgs.Empty);
+        protected void OnSuiteFinished() {
+            if (SuiteFinished != null) {
+                SuiteFinished(this, EventArgs.Empty);
             }
         }
 
@@ -480,9 +480,9 @@ namespace AlneRio.Services.TestRunner {
             }
         }
 
-        protected void OnTestFinnished(TestEventArgs e) {
-            if (TestFinnished != null) {
-                TestFinnished(this, e);
+        protected void OnTestFinished(TestEventArgs e) {
+            if (TestFinished != null) {
+                TestFinished(this, e);
             }
         }
 
@@ -494,29 +494,29 @@ namespace AlneRio.Services.TestRunner {
 
         public void AddListener(IVSTestListener listener) {
             SuiteStarted += listener.SuiteStarted;
-            SuiteFinnished += listener.SuiteFinnished;
+            SuiteFinished += listener.SuiteFinished;
 
             RunStarted += listener.RunStarted;
-            RunFinnished += listener.RunFinnished;
+            RunFinished += listener.RunFinished;
 
             Aborted += listener.Aborted;
             Exception += listener.Exception;
 
-            TestFinnished += listener.TestFinnished;
+            TestFinished += listener.TestFinished;
             OutputString += listener.OutputString;
         }
 
         public void RemoveListener(IVSTestListener listener) {
             SuiteStarted -= listener.SuiteStarted;
-            SuiteFinnished -= listener.SuiteFinnished;
+            SuiteFinished -= listener.SuiteFinished;
 
             RunStarted -= listener.RunStarted;
-            RunFinnished -= listener.RunFinnished;
+            RunFinished -= listener.RunFinished;
 
             Aborted -= listener.Aborted;
             Exception -= listener.Exception;
 
-            TestFinnished -= listener.TestFinnished;
+            TestFinished -= listener.TestFinished;
             OutputString -= listener.OutputString;
         }
 
@@ -602,7 +602,7 @@ namespace AlneRio.Services.TestRunner {
                         dte.StatusBar.Text = "Test(s) Aborted";
                         throw;
                     } finally {
-                        OnSuiteFinnished();
+                        OnSuiteFinished();
 
                         testListener.Dispose();
                         addinTraceListener.Dispose();
@@ -714,7 +714,7 @@ namespace AlneRio.Services.TestRunner {
                     e.TestRunner = summary.TestRunner;
                     e.TotalTests = summary.TotalTests;
 
-                    vsTestRunner.OnTestFinnished(e);
+                    vsTestRunner.OnTestFinished(e);
 
                     // Marks a test boundary for the spacer without writing a line.
                     outputAutoSpacer.InvisibleBreak();

@@ -515,7 +515,7 @@ namespace AlneRio.TestRunner.Coverage
 			coverageFiles.Clear();
 		}
 
-		public void RunFinnished(object sender, EventArgs e) {
+		public void RunFinished(object sender, EventArgs e) {
 			if (coverageFiles.Count == 0) {
 				Trace.WriteLine("No coverage files to open.");
 				return;
