@@ -350,8 +350,7 @@ namespace AlneRio.Services.TestRunner {
                 throw new Exception("There is no active test runner");
             }
 
-            ITestRunner testRunner = runner;
-            ITestRunnerInfo testRunnerInfo = testRunner as ITestRunnerInfo;
+            ITestRunnerInfo testRunnerInfo = runner as ITestRunnerInfo;
             if (testRunnerInfo != null) {
                 return testRunnerInfo.BuildRequired;
             }
