@@ -11,8 +11,7 @@ namespace AlneRio.Services {
 		public static string FindCrefForFirstClass(ProjectItem projectItem) {
 			// Items that implement IHasCref answer directly, without the code model.
 			if (projectItem is IHasCref) {
-				IHasCref hc = (IHasCref)projectItem;
-				return hc.Cref;
+				return ((IHasCref)projectItem).Cref;
 			}
 
 			FileCodeModel fileCodeModel = projectItem.FileCodeModel;

@@ -25,8 +25,6 @@ namespace AlneRio.Services.Commands {
 			// Open documents are saved first so the build sees unsaved edits.
 			DocumentUtilities.SaveDocuments(dte);
 
-			TestTargetService tts = (TestTargetService) GetService(typeof(TestTargetService));
-
 			this.Build(false);
 
 			handled = true;

@@ -667,8 +667,7 @@ namespace AlneRio.Services.Reflector
 			{
 				return false;
 			}
-			bool res = (bool) prop.GetValue(type, null);
-			return res;
+			return (bool) prop.GetValue(type, null);
 		}
 
 		/// <summary>
