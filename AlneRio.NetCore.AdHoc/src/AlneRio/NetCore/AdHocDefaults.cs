@@ -14,8 +14,7 @@ namespace AlneRio.NetCore
             if (member is MethodInfo)
             {
                 // The target is an individual method.
-                var method = (MethodInfo)member;
-                return method;
+                return (MethodInfo)member;
             }
 
             if (member is PropertyInfo)
@@ -42,8 +41,7 @@ namespace AlneRio.NetCore
                     var flags = BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
                     // Only a static Main, public or not, is considered; more than one overload
                     // throws AmbiguousMatchException.
-                    var main = type.GetMethod("Main", flags);
-                    return main;
+                    return type.GetMethod("Main", flags);
                 }
                 catch (AmbiguousMatchException)
                 {

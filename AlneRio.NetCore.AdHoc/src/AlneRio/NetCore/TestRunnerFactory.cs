@@ -108,8 +108,7 @@ namespace AlneRio.NetCore
 		private static MemberInfo findMemberInfo(string assemblyFile, string cref)
 		{
 			var assembly = AssemblyLoadUtilities.LoadFrom(assemblyFile);
-			var memberInfo = TortaTec.Xml.Documentation.MemberInfoUtilities.FindMemberInfo(assembly, cref);
-			return memberInfo;
+			return TortaTec.Xml.Documentation.MemberInfoUtilities.FindMemberInfo(assembly, cref);
 		}
 
 		private static ITestRunner findPlatformTestRunner(string testRunner)
