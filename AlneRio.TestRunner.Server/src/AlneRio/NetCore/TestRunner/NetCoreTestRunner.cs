@@ -90,8 +90,7 @@ namespace AlneRio.NetCore.TestRunner {
 
         private static string getDirectory(Assembly assembly) {
             var executingAssemblyFile = new Uri(assembly.EscapedCodeBase).LocalPath;
-            var dir = Path.GetDirectoryName(executingAssemblyFile);
-            return dir;
+            return Path.GetDirectoryName(executingAssemblyFile);
         }
 
         /// <summary>
