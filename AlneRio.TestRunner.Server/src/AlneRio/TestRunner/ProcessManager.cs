@@ -112,7 +112,7 @@ namespace AlneRio.TestRunner {
 		delegate void ListenDelegate(string managerUrl, string testRunnerConfigPath);
 		static void Listen(string managerUrl, string testRunnerConfigPath) {
 			SetEnvironmentVariable("ComPlus_Version", null);
-			TestRunnerServer testRunner = new TestRunnerServer(managerUrl, testRunnerConfigPath);
+			new TestRunnerServer(managerUrl, testRunnerConfigPath);
 		}
 
 		
