@@ -47,8 +47,7 @@ namespace AlneRio.Services {
 			AssemblyName name = AssemblyName.GetAssemblyName(file);
 			// The cast relies on this enum matching System.Reflection.ProcessorArchitecture
 			// numerically (None 0 through Amd64 4); keep the order.
-			ProcessorArchitecture processorArchitecture = (ProcessorArchitecture) processorArchitectureProperty.GetValue(name, null);
-			return processorArchitecture;
+			return (ProcessorArchitecture) processorArchitectureProperty.GetValue(name, null);
 		}
 
 		private enum ProcessorArchitecture {

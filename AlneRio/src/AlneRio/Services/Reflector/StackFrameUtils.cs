@@ -344,8 +344,7 @@ namespace AlneRio.Services.Reflector
 			
 		private static Assembly getAssembly(string location) 
 		{
-			Assembly assembly = Assembly.LoadFrom(location);
-			return assembly;
+			return Assembly.LoadFrom(location);
 		}
 
 		/// <summary>

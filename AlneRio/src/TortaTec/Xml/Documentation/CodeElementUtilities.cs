@@ -86,8 +86,7 @@ namespace TortaTec.Xml.Documentation
 
 		public static CodeElement GetCodeElementAt(FileCodeModel fileCodeModel, TextPoint textPoint, vsCMElement element)
 		{
-			CodeElement codeElement  = fileCodeModel.CodeElementFromPoint(textPoint, element);
-			return codeElement;
+			return fileCodeModel.CodeElementFromPoint(textPoint, element);
 		}
 
 		/// <summary>
