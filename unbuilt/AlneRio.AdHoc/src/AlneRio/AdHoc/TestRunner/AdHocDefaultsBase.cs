@@ -35,8 +35,7 @@ namespace AlneRio.AdHoc.TestRunner
                     // Main may be private and is always static, so instance methods named Main are
                     // never picked up here.
                     BindingFlags bindingFlags = BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
-                    MethodInfo method = type.GetMethod("Main", bindingFlags);
-                    return method;
+                    return type.GetMethod("Main", bindingFlags);
                 }
                 catch (AmbiguousMatchException)
                 {
