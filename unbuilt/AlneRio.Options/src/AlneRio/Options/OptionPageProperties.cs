@@ -141,8 +141,7 @@ namespace AlneRio.Options {
                     return defaultValue;
                 }
                 // A value stored as a non-string type makes this cast throw.
-                var retVal = (string)regKey.GetValue(name, defaultValue);
-                return retVal;
+                return (string)regKey.GetValue(name, defaultValue);
             }
         }
 
