@@ -505,7 +505,7 @@ namespace AlneRio.Reflector
 
 			SequencePoint[] sequencePoints = new SequencePoint[(int)count];
 
-			for (int n = 0; n < (long)count; n++)
+			for (int n = 0; n < count; n++)
 			{
 				SequencePoint sequencePoint = new SequencePoint();
 				sequencePoint.Line = (int)lines[n];
