@@ -344,7 +344,7 @@ namespace AlneRio.TestRunner.VSPerf {
 				traceListenerUrl, assemblyPath, testPath, null };
 
 			MethodInfo methodInfo = new RunDelegate(OutOfProc.Run).Method;
-			using (ProcessInvoker invoker = new ProcessInvoker(is32Bit, (XmlDocument)null, methodInfo, parameters)) {
+			using (ProcessInvoker invoker = new ProcessInvoker(is32Bit, null, methodInfo, parameters)) {
 				ProcessStartInfo startInfo = invoker.StartInfo;
 				startInfo.UseShellExecute = false;
 				startInfo.CreateNoWindow = true;
