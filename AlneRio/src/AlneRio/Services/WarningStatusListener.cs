@@ -17,7 +17,7 @@ namespace AlneRio.Services {
 			this.paneName = paneName;
 			// The Output window is looked up once here, so the DTE must already have one when this
 			// is constructed.
-			window = (Window)dte.Windows.Item(EnvDTE.Constants.vsWindowKindOutput);
+			window = dte.Windows.Item(EnvDTE.Constants.vsWindowKindOutput);
 			outputWindow = (OutputWindow)window.Object;
 		}
 

@@ -66,7 +66,7 @@ namespace AlneRio.Services.Build {
 				if (testTarget.FindUrl() != null) {
 					continue;
 				}
-				EnvDTE.Project project = (EnvDTE.Project)testTarget.GetParentProject();
+				EnvDTE.Project project = testTarget.GetParentProject();
 				string projectItemName = ProjectUtils.ToProjectItemName(project);
 				map[projectItemName] = project;
 			}
