@@ -6,7 +6,6 @@ using System.Collections.Specialized;
 using System.Diagnostics;
 using System.Reflection;
 using System.Security.Principal;
-using System.Xml;
 using System.ComponentModel;
 using EnvDTE;
 using Internal.Rothko;
